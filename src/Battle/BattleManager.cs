@@ -1008,7 +1008,7 @@ namespace MMO.Battle
 
                 // 喊招 + 出招音效
                 PlaySfx(attacker, BattleSfxType.Shout);
-                PlaySfx(attacker, isMagic ? BattleSfxType.Cast : BattleSfxType.Attack);
+                PlaySfx(attacker, isMagic ? BattleSfxType.Cast : BattleSfxType.Swing);
 
                 // --- 等攻击动作播完再结算伤害 ---
                 // 攻击者没动作（如静态怪物）时不傻等满时长，改短停顿 noAnimHitDelay

@@ -1,0 +1,138 @@
+// Stand-in for the Unity engine (not the engine): renderers, Animator and audio, kept as state; they draw and play nothing.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    /// <summary>Draws nothing; keeps its settings.</summary>
+    public class Renderer : Component
+    {
+        public bool enabled = true;
+        public int sortingOrder;
+        public int sortingLayerID;
+    }
+
+    public class SpriteRenderer : Renderer
+    {
+        public Sprite sprite;
+        public Color color = Color.white;
+        public bool flipX;
+        public bool flipY;
+    }
+
+    public enum AnimatorControllerParameterType
+    {
+        Float = 1,
+        Int = 3,
+        Bool = 4,
+        Trigger = 9,
+    }
+
+    public class AnimatorControllerParameter
+    {
+        public string name = "";
+        public AnimatorControllerParameterType type = AnimatorControllerParameterType.Float;
+        public float defaultFloat;
+        public int defaultInt;
+        public bool defaultBool;
+    }
+
+    /// <summary>
+    /// An animator controller asset. The stand-in holds only its parameter list (what the
+    /// Animator exposes); scene builders make one with the parameters the asset would have.
+    /// </summary>
+    public class RuntimeAnimatorController : Object
+    {
+        readonly AnimatorControllerParameter[] declared;
+
+        public RuntimeAnimatorController(params AnimatorControllerParameter[] parameters)
+        {
+            declared = parameters ?? new AnimatorControllerParameter[0];
+        }
+
+        internal AnimatorControllerParameter[] Declared => declared;
+    }
+
+    /// <summary>Plays no animation: keeps the controller and the parameter values set on it.</summary>
+    public class Animator : Behaviour
+    {
+        public RuntimeAnimatorController runtimeAnimatorController;
+        readonly Dictionary<string, object> values = new Dictionary<string, object>();
+
+        /// <summary>The controller's parameters (copies, as Unity returns), empty without one.</summary>
+        public AnimatorControllerParameter[] parameters
+        {
+            get
+            {
+                if (runtimeAnimatorController == null) return new AnimatorControllerParameter[0];
+                AnimatorControllerParameter[] src = runtimeAnimatorController.Declared;
+                var copy = new AnimatorControllerParameter[src.Length];
+                for (int i = 0; i < src.Length; i++)
+                    copy[i] = new AnimatorControllerParameter
+                    {
+                        name = src[i].name, type = src[i].type, defaultFloat = src[i].defaultFloat,
+                        defaultInt = src[i].defaultInt, defaultBool = src[i].defaultBool,
+                    };
+                return copy;
+            }
+        }
+
+        public void SetTrigger(string name) { values[name] = true; }
+        public void SetBool(string name, bool value) { values[name] = value; }
+        public void SetFloat(string name, float value) { values[name] = value; }
+
+        public bool GetBool(string name) => values.TryGetValue(name, out object v) ? v is bool b && b : DefaultOf(name) is bool d && d;
+        public float GetFloat(string name) => values.TryGetValue(name, out object v) && v is float f ? f : DefaultOf(name) is float d ? d : 0f;
+
+        object DefaultOf(string name)
+        {
+            if (runtimeAnimatorController == null) return null;
+            foreach (AnimatorControllerParameter p in runtimeAnimatorController.Declared)
+            {
+                if (p.name != name) continue;
+                switch (p.type)
+                {
+                    case AnimatorControllerParameterType.Float: return p.defaultFloat;
+                    case AnimatorControllerParameterType.Int: return p.defaultInt;
+                    default: return p.defaultBool;
+                }
+            }
+            return null;
+        }
+    }
+
+    /// <summary>A sound asset: a name and a length; holds no samples.</summary>
+    public sealed class AudioClip : Object
+    {
+        AudioClip() { }
+
+        public float length { get; private set; }
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
+            new AudioClip { name = name, length = frequency > 0 ? (float)lengthSamples / frequency : 0f };
+    }
+
+    /// <summary>Plays nothing. isPlaying follows Play/Stop and the clip's length on game time.</summary>
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip;
+        public float volume = 1f;
+        public bool loop;
+
+        bool started;
+        float startTime;
+
+        public bool isPlaying =>
+            started && clip != null && (loop || Time.time - startTime < clip.length);
+
+        public void Play()
+        {
+            started = clip != null;
+            startTime = Time.time;
+        }
+
+        public void Stop() { started = false; }
+
+        public void PlayOneShot(AudioClip clip) { }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+    }
+}

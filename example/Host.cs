@@ -189,9 +189,13 @@ namespace MMO.Host
                     yield return c;
         }
 
-        /// <summary>The first active object named NAME, or the path A/B (B an active descendant of A by path).</summary>
+        /// <summary>The first active object named NAME, or the path A/B (B an active descendant of A by path);
+        /// NAME#N picks the Nth of several with that name.</summary>
         public static GameObject Find(string path)
         {
+            int nth = 1, hash = path.LastIndexOf('#');
+            if (hash > 0 && int.TryParse(path.Substring(hash + 1), out nth)) path = path.Substring(0, hash);
+            else nth = 1;
             string[] parts = path.Split('/');
             foreach (GameObject root in Roots())
                 foreach (GameObject g in ActiveDepthFirst(root))
@@ -203,7 +207,7 @@ namespace MMO.Host
                         Transform t = cur.transform.Find(parts[i]);
                         cur = t != null && t.gameObject.activeInHierarchy ? t.gameObject : null;
                     }
-                    if (cur != null) return cur;
+                    if (cur != null && --nth == 0) return cur;
                 }
             throw new HostError("no active object named " + path);
         }

@@ -29,6 +29,7 @@ namespace MMO.Host
         {
             MainCamera = Build.MainCamera(0f, 0f);
             new GameObject("GameManager").AddComponent<GameManager>();
+            new GameObject("AudioManager").AddComponent<AudioManager>();
             new GameObject("UISceneLoader").AddComponent<UISceneLoader>().uiSceneName = "UIScene";
             Map = World("Map", 0f, 0f);
 

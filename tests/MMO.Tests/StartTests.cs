@@ -109,9 +109,6 @@ namespace MMO.Tests
             Play("wait 1.1");
             Assert.NotEqual(before, Clock());
 
-            typeof(BattleRewardHUD).GetField("pendingMessages", BindingFlags.NonPublic | BindingFlags.Static)
-                .FieldType.GetMethod("Clear").Invoke(typeof(BattleRewardHUD).GetField("pendingMessages",
-                    BindingFlags.NonPublic | BindingFlags.Static).GetValue(null), null);
             BattleRewardHUD.ShowMessage("第一条");
             BattleRewardHUD.ShowMessage("第二条");
             Assert.Contains("RewardText  \"第一条\"", Play("wait 0.1", "show BattleRewardHUD"));

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -8,7 +10,7 @@ using Xunit;
 
 namespace MMO.Tests
 {
-    /// <summary>Each test gets a fresh engine and its own temporary PERSISTENT_DATA_PATH.</summary>
+    /// <summary>Each test gets a fresh engine, no toasts left over, and its own temporary PERSISTENT_DATA_PATH.</summary>
     public abstract class GameTest : IDisposable
     {
         protected readonly string DataPath;
@@ -19,6 +21,9 @@ namespace MMO.Tests
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", DataPath);
             EngineHost.Reset();
+            // Statics that a fresh process would start without: queued toasts.
+            ((Queue<string>)typeof(MMO.UI.BattleRewardHUD).GetField("pendingMessages", BindingFlags.NonPublic | BindingFlags.Static)
+                .GetValue(null)).Clear();
         }
 
         public virtual void Dispose()

@@ -173,7 +173,8 @@ namespace MMO.Host
         static List<SkillData> skills;
         static SkillTable table;
 
-        /// <summary>Two physical skills (a buff with a passive, and a double hit that needs that buff) and two magic ones.</summary>
+        /// <summary>Two physical skills (a buff with a passive, and a double hit that needs that buff) and three magic ones
+        /// (a single hit, a buff, a group attack).</summary>
         public static List<SkillData> SkillList
         {
             get
@@ -192,7 +193,10 @@ namespace MMO.Host
                 SkillData shield = Skill("lingdun", "灵盾", SkillDamageType.Magic, SkillKind.Buff, 1f, 5,
                                          "提升法术伤害，并永久增加法术防御。", SkillPassiveType.MagicDefenseFlat);
                 shield.buffMagicDamagePct = 0.2f;
-                skills = new List<SkillData> { pofeng, wuying, fire, shield };
+                SkillData thunder = Skill("leibao", "雷暴", SkillDamageType.Magic, SkillKind.Damage, 1.2f, 12,
+                                          "召来雷暴，同时打三个敌人。", SkillPassiveType.None);
+                thunder.targetCount = 3;
+                skills = new List<SkillData> { pofeng, wuying, fire, shield, thunder };
                 return skills;
             }
         }
@@ -251,7 +255,8 @@ namespace MMO.Host
             panel.physicalRows = Stretch(Node("PhysicalRows", page.transform));
             panel.magicRows = Stretch(Node("MagicRows", page.transform));
             panel.physicalSlots = new[] { SkillRow(panel.physicalRows, "Phys", 0), SkillRow(panel.physicalRows, "Phys", 1) };
-            panel.magicSlots = new[] { SkillRow(panel.magicRows, "Magic", 0), SkillRow(panel.magicRows, "Magic", 1) };
+            panel.magicSlots = new[] { SkillRow(panel.magicRows, "Magic", 0), SkillRow(panel.magicRows, "Magic", 1),
+                                       SkillRow(panel.magicRows, "Magic", 2) };
         }
 
         static SkillPanel.SkillSlotUI SkillRow(GameObject rows, string prefix, int i)

@@ -44,7 +44,7 @@ namespace MMO.Host
             encounter.spawnPointAnchor = respawn;
         }
 
-        static MonsterData Monster(string name, int hp, int attack, int defense, int speed, string normal, string magic)
+        internal static MonsterData Monster(string name, int hp, int attack, int defense, int speed, string normal, string magic)
         {
             var m = ScriptableObject.CreateInstance<MonsterData>();
             m.name = name;

@@ -19,19 +19,19 @@ namespace MMO.Host
         [SceneBuilder(Name, Order = 40)]
         static void BuildTaskNpcs()
         {
-            VillageParts.Npc("VillagerNpc", "王大妈", "今天天气真好，村口的菜又新鲜又便宜。", 0.5f, -4.5f, null)
+            Npc("VillagerNpc", "王大妈", "今天天气真好，村口的菜又新鲜又便宜。", 0.5f, -4.5f, Map.transform)
                 .AddComponent<VillagerNPC>().villagerDialogPrefab = TaskParts.VillagerDialog();
 
             GameObject quiz = TaskParts.Quiz();
             GameObject studentDialog = TaskParts.StudentDialog();
             foreach (var (obj, student, x, y) in new[] { ("StudentNpc", "明轩", 3f, -4f), ("Student2Npc", "静雯", 0f, 3.5f) })
             {
-                var s = VillageParts.Npc(obj, student, "我在写作业呢。", x, y, null).AddComponent<StudentNPC>();
+                var s = Npc(obj, student, "我在写作业呢。", x, y, Map.transform).AddComponent<StudentNPC>();
                 s.studentDialogPrefab = studentDialog;
                 s.quizPrefab = quiz;
             }
 
-            VillageParts.Npc("CookNpc", "厨师", "厨房忙不过来啦！", -4.5f, -1f, null)
+            Npc("CookNpc", "厨师", "厨房忙不过来啦！", -4.5f, -1f, Map.transform)
                 .AddComponent<CookNPC>().cookDialogPrefab = TaskParts.CookDialog();
         }
     }

@@ -23,14 +23,14 @@ namespace MMO.Host
             GameObject craft = VillageParts.CraftPrefab();
             GameObject merge = VillageParts.MergePrefab();
 
-            VillageParts.Npc("DrugstoreNpc", "药店老板", "药品、包子、质检工具和技能书都在这儿，要买点什么？", -3f, 2f,
+            Npc("DrugstoreNpc", "药店老板", "药品、包子、质检工具和技能书都在这儿，要买点什么？", -3f, 2f, Map.transform,
                 VillageParts.DialogPrefab("NpcDialog_药店", VillageParts.ShopPrefab(UIScene.DrugstoreShelf, "药店"), null, null));
-            VillageParts.Npc("TailorNpc", "裁缝", "图纸、针和布都有卖。制作装备、合成材料也找我。", 3f, 2f,
+            Npc("TailorNpc", "裁缝", "图纸、针和布都有卖。制作装备、合成材料也找我。", 3f, 2f, Map.transform,
                 VillageParts.DialogPrefab("NpcDialog_裁缝店", VillageParts.ShopPrefab(UIScene.TailorShelf, "裁缝店"), craft, merge));
-            VillageParts.Npc("GrocerNpc", "菜贩", "新鲜的菜、肉和花，村里人要的东西我这儿都有。", -7f, 0f,
+            Npc("GrocerNpc", "菜贩", "新鲜的菜、肉和花，村里人要的东西我这儿都有。", -7f, 0f, Map.transform,
                 VillageParts.DialogPrefab("NpcDialog_菜市场", VillageParts.ShopPrefab(UIScene.GroceryShelf, "菜市场"), null, null));
 
-            GameObject board = VillageParts.Npc("TaskBoardNpc", "任务牌", "", 7f, -2f, null);
+            GameObject board = Npc("TaskBoardNpc", "任务牌", "", 7f, -2f, Map.transform);
             board.GetComponent<NpcInteraction>().taskBoardPrefab = VillageParts.TaskBoardPrefab();
         }
     }
@@ -38,23 +38,6 @@ namespace MMO.Host
     /// <summary>The village NPCs' objects and the prefabs their fields point at.</summary>
     static class VillageParts
     {
-        /// <summary>An NPC: sprite, collider (for hover and click), NpcInteraction, a name label.</summary>
-        public static GameObject Npc(string name, string npcName, string line, float x, float y, GameObject dialog)
-        {
-            GameObject npc = World(name, x, y, GameScene.Map.transform);
-            Sprite(npc, "npc_" + name);
-            Box(npc, 1f, 1.6f);
-            var ni = npc.AddComponent<NpcInteraction>();
-            ni.npcName = npcName;
-            ni.dialogText = line;
-            ni.portrait = Blank("portrait_" + name);
-            ni.dialogPrefab = dialog;
-            GameObject label = World("NameLabel", x, y + 1.1f, npc.transform);
-            label.AddComponent<TextMeshPro>();
-            label.AddComponent<NpcNameLabel>();
-            return npc;
-        }
-
         static GameObject UiPrefab(string name)
         {
             GameObject root = Prefab(name, typeof(RectTransform));

@@ -40,16 +40,16 @@ namespace MMO.Host
             Boundary.maxBound = Max;
 
             var spawner = World("PlayerSpawner", 0f, -1f).AddComponent<PlayerSpawner>();
-            spawner.boyPrefab = Hero("Boy", "hero_boy");
-            spawner.girlPrefab = Hero("Girl", "hero_girl");
-            spawner.childPrefab = Hero("Child", "hero_child");
+            spawner.boyPrefab = Hero("Boy", "hero_boy", Boundary);
+            spawner.girlPrefab = Hero("Girl", "hero_girl", Boundary);
+            spawner.childPrefab = Hero("Child", "hero_child", Boundary);
 
             // Where a teleport back to the village lands (PlayerSpawner's default point name).
             World("ReturnPoint", 2f, -3f).AddComponent<SpawnPoint>();
         }
 
-        /// <summary>A hero prefab: sprite, body, click-to-walk controller, clamped to the village.</summary>
-        static GameObject Hero(string name, string sprite)
+        /// <summary>A hero prefab: sprite, body, click-to-walk controller, clamped to the map's boundary.</summary>
+        internal static GameObject Hero(string name, string sprite, MapBoundary boundary)
         {
             GameObject hero = Prefab(name);
             Sprite(hero, sprite);
@@ -58,7 +58,7 @@ namespace MMO.Host
             var col = hero.AddComponent<CircleCollider2D>();
             col.radius = 0.3f;
             hero.AddComponent<PlayerController>();
-            hero.AddComponent<MapPlayer>().mapBoundary = Boundary;
+            hero.AddComponent<MapPlayer>().mapBoundary = boundary;
             return hero;
         }
     }

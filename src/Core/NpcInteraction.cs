@@ -169,6 +169,8 @@ namespace MMO.Core
             // 填词出题 NPC
             MMO.Gameplay.WordFillNPC word = GetComponent<MMO.Gameplay.WordFillNPC>();
             if (word != null && word.HandlesClick) { Debug.Log($"[NPC点击] {name} 让位给 WordFillNPC（出题人自己处理点击）"); return; }
+            MMO.Gameplay.InstanceRewardNPC reward = GetComponent<MMO.Gameplay.InstanceRewardNPC>();
+            if (reward != null && reward.HandlesClick) return;
             // A far click shows a hint instead of doing nothing, so the player isn't left
             // guessing.
             if (!IsPlayerInRange()) { Debug.Log($"[NPC点击] {name} 距离太远被拦下"); BagPanel.ShowGlobalHint(hintTooFarText); return; }

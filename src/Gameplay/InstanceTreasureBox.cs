@@ -132,8 +132,9 @@ namespace MMO.Gameplay
                 foreach (var g in tier.items)
                 {
                     if (g == null || string.IsNullOrEmpty(g.itemName) || g.count <= 0) continue;
-                    // When the add fails, the whole configured count goes into overflow.
-                    if (!p.AddItemToBackpack(g.itemName, g.itemName, "", 0)) overflow += g.count;
+                    // Grants count of them, one at a time; each one that does not fit counts as overflow.
+                    for (int k = 0; k < g.count; k++)
+                        if (!p.AddItemToBackpack(g.itemName, g.itemName, "", 0)) overflow++;
                 }
 
             // ---- 0 级装备：几率 × 判定次数（每次按 equipChance 独立掷骰，着了就 EquipmentTable 出一件 0 级；未质检） ----

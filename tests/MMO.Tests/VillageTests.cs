@@ -109,7 +109,9 @@ namespace MMO.Tests
             PlayerItem high = EquipmentTable.Create(0, 10);
             EquipmentTable.Identify(high);
             pd.AddEquipment(high);
-            pd.currentHp = 10; pd.currentHunger = 50;
+            pd.currentHp = 10;
+            Play("wait 120");   // hunger drops one point a minute
+            Assert.Equal(98, pd.currentHunger);
 
             Play("click BagButton");
             Assert.Equal(40, Host.Host.Find("BagGrid").transform.childCount);
@@ -121,7 +123,7 @@ namespace MMO.Tests
 
             Play("rclick Slot_金创药", "rclick Slot_大肉包");
             Assert.Equal(60, pd.currentHp);
-            Assert.Equal(80, pd.currentHunger);
+            Assert.Equal(100, pd.currentHunger);
             Assert.Equal(2, Count(pd, "金创药"));
             Assert.Equal(0, Count(pd, "大肉包"));
 

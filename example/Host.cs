@@ -124,8 +124,8 @@ namespace MMO.Host
             switch (cmd)
             {
                 case "show": Show(w.Length > 1 ? Find(w[1]) : null); EngineHost.Frame(); break;
-                case "click": Click(Find(Arg(1)), PointerEventData.InputButton.Left); break;
-                case "rclick": Click(Find(Arg(1)), PointerEventData.InputButton.Right); break;
+                case "click": Click(Arg(1), PointerEventData.InputButton.Left); break;
+                case "rclick": Click(Arg(1), PointerEventData.InputButton.Right); break;
                 case "hover": Hover(Find(Arg(1))); break;
                 case "type": Type(Find(Arg(1)), RestAfter(line, 2)); break;
                 case "key": Key(Arg(1)); break;
@@ -258,8 +258,9 @@ namespace MMO.Host
         /// ancestor that handles clicks (a Button invokes onClick if interactable). World objects are
         /// clicked through the mouse.
         /// </summary>
-        static void Click(GameObject g, PointerEventData.InputButton button)
+        static void Click(string name, PointerEventData.InputButton button)
         {
+            GameObject g = Find(name);
             int b = button == PointerEventData.InputButton.Left ? 0 : 1;
             if (!IsUI(g)) { ClickWorld(WorldPoint(g), b); return; }
             EventSystem es = Events();
@@ -267,6 +268,8 @@ namespace MMO.Host
             EngineHost.SetMouseButton(b, true);
             EngineHost.Frame();
             EngineHost.SetMouseButton(b, false);
+            // A panel that rebuilt itself during that frame put a new element in the old one's place.
+            if (g == null) g = Find(name);
             Button btn = ExecuteEvents.GetEventHandler<IPointerClickHandler>(g)?.GetComponent<Button>();
             if (btn != null && !btn.interactable) Console.Out.WriteLine("(" + btn.name + " is not interactable)");
             if (ReferenceEquals(es.PointerClick(g, button), null)) Console.Out.WriteLine("(nothing on " + g.name + " takes a click)");

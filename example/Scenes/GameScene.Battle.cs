@@ -8,8 +8,8 @@ using static MMO.Host.Build;
 namespace MMO.Host
 {
     /// <summary>
-    /// The village's battle parts: two encounter zones (weak 公鸡 at the top right, strong 大黄狗 at
-    /// the bottom right; standing in one for its delay loads BattleScene) and the cook's rat spawner
+    /// The village's battle parts: two encounter zones (weak 公鸡 at the right (11, 1), strong 大黄狗 at
+    /// the bottom right (11, -5); standing in one for its delay loads BattleScene) and the cook's rat spawner
     /// (bottom left) with the rat prefab and its RatDialog prefab. The zones and the rat area lie at
     /// z = 1, behind the village's clickable objects (z = 0), so clicks reach the rat and NPCs.
     /// They are root objects after the PlayerSpawner, so the hero exists when their Start runs
@@ -23,7 +23,7 @@ namespace MMO.Host
             // A lost battle sends the hero back here: the village's default spawn.
             Transform respawn = GameObject.Find("PlayerSpawner").transform;
 
-            Zone("EncounterZone", 11f, 5f, respawn, Monster("公鸡", 50, 8, 3, 4, "啄击", "鸡鸣"));
+            Zone("EncounterZone", 11f, 1f, respawn, Monster("公鸡", 50, 8, 3, 4, "啄击", "鸡鸣"));
             Zone("DogZone", 11f, -5f, respawn, Monster("大黄狗", 120, 60, 10, 12, "撕咬", "狂吠"));
 
             GameObject area = World("CookRatArea", -10f, -4f);

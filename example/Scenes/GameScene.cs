@@ -27,7 +27,7 @@ namespace MMO.Host
         [SceneBuilder(Name, Order = 0)]
         static void Base()
         {
-            MainCamera = Build.MainCamera(0f, 0f);
+            MainCamera = Build.MainCamera(0f, 0f, 8.5f);   // shows the whole village (30 x 16)
             new GameObject("GameManager").AddComponent<GameManager>();
             new GameObject("AudioManager").AddComponent<AudioManager>();
             new GameObject("UISceneLoader").AddComponent<UISceneLoader>().uiSceneName = "UIScene";

@@ -83,7 +83,7 @@ namespace MMO.Host
         /// <summary>Camera, managers, the spawner with the three heroes clamped to [min, max], ReturnPoint; returns the map.</summary>
         static Transform Base(Vector2 min, Vector2 max)
         {
-            MainCamera(0f, 0f);
+            MainCamera(0f, 0f, 5.7f);   // shows the whole level (20 x 10)
             new GameObject("GameManager").AddComponent<GameManager>();
             new GameObject("UISceneLoader").AddComponent<UISceneLoader>().uiSceneName = UIScene.Name;
             GameObject map = World("Map", 0f, 0f);

@@ -302,11 +302,7 @@ namespace MMO.Battle
 
         private void OnSkillClicked(SkillData skill)
         {
-            if (!battle.CanUseSkillNow(skill, out string reason))
-            {
-                battle.NotifyPlayer($"【{skill.skillName}】现在用不了：{reason}");
-                return;
-            }
+            // 用不了时（魔法不足 / 缺前置状态）BattleManager 自己把原因写进日志
             if (skill.isBuff) battle.PlayerUseBuffSkill(skill);
             else battle.PlayerSelectSkillTarget(skill);
         }

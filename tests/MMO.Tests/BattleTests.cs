@@ -69,7 +69,7 @@ namespace MMO.Tests
         public void Job1_StandingInTheZoneStartsABattleWithLogTimerAndBars()
         {
             Village();
-            Encounter(11, 5);
+            Encounter(11, 1);
             Assert.InRange(Bm.Enemies.Count, 1, 3);
             Assert.Contains("战斗开始！公鸡 出现了！", Text("LogText"));
             Assert.Equal("30", Text("TimerText"));
@@ -89,7 +89,7 @@ namespace MMO.Tests
             pd.LearnSkill("wuyingquan");
             Encounter(11, -5);
 
-            Assert.Contains("现在用不了：需要先施放【破锋】", Play("click Skill_无影拳"));
+            Assert.Contains("需要先施放【破锋】，无法使用【无影拳】", Play("click Skill_无影拳"));
             Assert.Contains("已取消选择", Play("click Item_" + potion.itemName, "rclick 小明"));
             Play("click Item_" + potion.itemName, "click 小明");
             Assert.True(Until(() => UnityEngine.Object.FindObjectOfType<DamageFloatText>() != null));
@@ -120,14 +120,14 @@ namespace MMO.Tests
             pd.ClaimGuardTask(new List<string> { "公鸡" });
             pd.taskKillTarget = 1;
             int exp = pd.exp, silver = pd.silver;
-            Encounter(11, 5);
+            Encounter(11, 1);
             FightToEnd();
             Assert.Equal("Game Scene", Scene);
             Assert.True(pd.exp >= exp + 15);
             Assert.True(pd.silver > silver);
             Assert.Equal(PlayerData.TASK_TYPE_NONE, pd.taskType);
             Vector3 at = UnityEngine.Object.FindObjectOfType<MMO.Gameplay.MapPlayer>().transform.position;
-            Assert.True(Vector2.Distance(at, new Vector2(11, 5)) <= 2.01f);
+            Assert.True(Vector2.Distance(at, new Vector2(11, 1)) <= 2.01f);
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<EncounterManager>(), z => (float)Build.Get(z, "protectTimer") > 0f);
 
             Play("clickat 0 0", "wait 3");
@@ -139,7 +139,7 @@ namespace MMO.Tests
             Assert.Equal(pd.MaxHp, pd.currentHp);
             Assert.Equal(new Vector3(0, -1, 0), UnityEngine.Object.FindObjectOfType<MMO.Gameplay.MapPlayer>().transform.position);
 
-            Encounter(11, 5);
+            Encounter(11, 1);
             Bm.fleeSuccessRate = 1f;
             Play("click FleeButton");
             Assert.True(Until(() => Scene == "Game Scene"));

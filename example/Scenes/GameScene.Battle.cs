@@ -23,8 +23,8 @@ namespace MMO.Host
             // A lost battle sends the hero back here: the village's default spawn.
             Transform respawn = GameObject.Find("PlayerSpawner").transform;
 
-            Zone("EncounterZone", 11f, 1f, respawn, Monster("公鸡", 50, 8, 3, 4, "啄击", "鸡鸣"));
-            Zone("DogZone", 11f, -5f, respawn, Monster("大黄狗", 120, 60, 10, 12, "撕咬", "狂吠"));
+            Zone("EncounterZone", 11f, 1f, 6f, 4f, respawn, Monster("公鸡", 50, 8, 3, 4, "啄击", "鸡鸣"));
+            Zone("DogZone", 11f, -5f, 6f, 4f, respawn, Monster("大黄狗", 120, 60, 10, 12, "撕咬", "狂吠"));
 
             GameObject area = World("CookRatArea", -10f, -4f);
             area.transform.position = new Vector3(-10f, -4f, 1f);
@@ -33,12 +33,13 @@ namespace MMO.Host
             spawner.ratPrefab = RatPrefab();
         }
 
-        static void Zone(string name, float x, float y, Transform respawn, MonsterData monster)
+        /// <summary>An encounter zone of w x h at (x, y), z = 1; a lost battle lands the hero at respawn.</summary>
+        internal static void Zone(string name, float x, float y, float w, float h, Transform respawn, MonsterData monster)
         {
             GameObject zone = World(name, x, y);
             zone.transform.position = new Vector3(x, y, 1f);
             Sprite(zone, "encounter_grass");
-            Box(zone, 6f, 4f, trigger: true);
+            Box(zone, w, h, trigger: true);
             var encounter = zone.AddComponent<EncounterManager>();
             encounter.monsters = new[] { monster };
             encounter.spawnPointAnchor = respawn;

@@ -71,13 +71,8 @@ namespace MMO.Host
             reward.treasurePrefab = TreasureBoxPrefab();
 
             // Standing in the grass starts a battle; a lost one lands the hero at the spawner.
-            GameObject zone = World("EncounterZone", 7f, -3f, map);
-            zone.transform.position = new Vector3(7f, -3f, 1f);
-            Sprite(zone, "encounter_grass");
-            Box(zone, 4f, 3f, trigger: true);
-            var encounter = zone.AddComponent<EncounterManager>();
-            encounter.monsters = new[] { GameScene.Monster("墨团怪", 60, 10, 3, 4, "泼墨", "墨汁喷射") };
-            encounter.spawnPointAnchor = GameObject.Find("PlayerSpawner").transform;
+            GameScene.Zone("EncounterZone", 7f, -3f, 4f, 3f, GameObject.Find("PlayerSpawner").transform,
+                           GameScene.Monster("墨团怪", 60, 10, 3, 4, "泼墨", "墨汁喷射"));
         }
 
         /// <summary>Camera, managers, the spawner with the three heroes clamped to [min, max], ReturnPoint; returns the map.</summary>

@@ -12,7 +12,7 @@ namespace MMO.Host
 {
     /// <summary>
     /// The instance: the hall <c>hmxjScene</c> and the levels <c>tk1</c>, <c>tk2</c>. Each has the
-    /// camera, GameManager, UISceneLoader, PlayerSpawner (hero prefabs clamped to the scene) and the
+    /// camera, GameManager, AudioManager, UISceneLoader, PlayerSpawner (hero prefabs clamped to the scene) and the
     /// landing point ReturnPoint. The hall holds the gatekeeper (TeleporterNPC into tk1, counting the
     /// day's entry, with 返回主城). A level holds the random teleporter between tk1 and tk2 (with
     /// 返回主城), an encounter zone, the word-fill questioner and the reward NPC 文墨先生 with the
@@ -80,6 +80,7 @@ namespace MMO.Host
         {
             MainCamera(0f, 0f, 5.7f);   // shows the whole level (20 x 10)
             new GameObject("GameManager").AddComponent<GameManager>();
+            new GameObject("AudioManager").AddComponent<AudioManager>();
             new GameObject("UISceneLoader").AddComponent<UISceneLoader>().uiSceneName = UIScene.Name;
             GameObject map = World("Map", 0f, 0f);
 

@@ -673,6 +673,7 @@ namespace MMO.Battle
                 return false;
             }
 
+            CancelTargetSelection();
             selectedItemSlot = bagSlot;
             selectingItemTarget = true;
             OnItemSelectionChanged?.Invoke(true);   // UI 标出可选目标

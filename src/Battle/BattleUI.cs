@@ -169,7 +169,7 @@ namespace MMO.Battle
                 return;
             }
             Vector3 feet = u.body.transform.position;
-            float barY = u.hpBarHeightOverride != 0f ? u.hpBarHeightOverride : hpBarHeight;
+            float barY = BarHeightOf(u);
             float nameY = u.nameHeightOverride != 0f ? u.nameHeightOverride : nameHeight;
             float nameX = u.nameOffsetXOverride != 0f ? u.nameOffsetXOverride : nameOffsetX;
             b.binding.transform.position = feet + new Vector3(0f, barY, 0f);
@@ -289,7 +289,7 @@ namespace MMO.Battle
             if (player == null || skillButtonTemplate == null || skillButtonRoot == null) return;
             foreach (SkillData skill in AllSkills())
             {
-                if (!player.HasLearnedSkill(skill.skillId)) continue;
+                if (!skill.defaultLearned && !player.HasLearnedSkill(skill.skillId)) continue;
                 bool usable = battle.CanUseSkillNow(skill, out string reason);
                 Button b = NewButton(skillButtonTemplate, skillButtonRoot, "Skill_" + skill.skillName,
                     SkillLabel(skill) + (usable ? "" : "（" + reason + "）"), skillButtons);

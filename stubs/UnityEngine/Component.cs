@@ -44,8 +44,6 @@ namespace UnityEngine
                 if (this is MonoBehaviour mb && go != null) EngineHost.SyncBehaviour(mb);
             }
         }
-
-        public bool isActiveAndEnabled => m_Enabled && go != null && go.activeInHierarchy;
     }
 
     /// <summary>Messages (Awake, OnEnable, Start, Update, ...) are found by reflection and sent by EngineHost.</summary>
@@ -75,16 +73,12 @@ namespace UnityEngine
 
         public void StopCoroutine(IEnumerator routine) { EngineHost.StopCoroutines(this, routine); }
 
-        public void StopAllCoroutines() { EngineHost.StopCoroutines(this, null); }
-
         /// <summary>Calls the named method (no arguments) after <paramref name="time"/> seconds of scaled time.</summary>
         public void Invoke(string methodName, float time) { EngineHost.AddInvoke(this, methodName, time); }
 
         public void CancelInvoke(string methodName) { EngineHost.CancelInvoke(this, methodName); }
 
         public void CancelInvoke() { EngineHost.CancelInvoke(this, null); }
-
-        public bool IsInvoking(string methodName) => EngineHost.IsInvoking(this, methodName);
     }
 
     /// <summary>A data asset. Listed by Resources.FindObjectsOfTypeAll and FindObjectsOfType while not destroyed.</summary>

@@ -30,18 +30,11 @@ namespace UnityEngine
 
         public bool isDone => done;
         public float progress => done ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
 
         internal void Complete()
         {
             if (done) return;
             done = true;
-            Action<AsyncOperation> c = completed;
-            if (c != null)
-            {
-                try { c(this); } catch (Exception e) { Debug.LogException(e); }
-            }
         }
     }
 

@@ -143,7 +143,6 @@ namespace UnityEngine
             try
             {
                 Time.frames++;
-                Time.unscaledDelta = FrameTime;
                 Time.unscaledTimeD += FrameTime;
                 Time.delta = FrameTime * Time.timeScale;
                 Time.timeD += Time.delta;
@@ -572,9 +571,6 @@ namespace UnityEngine
         {
             invokes.RemoveAll(e => ReferenceEquals(e.owner, owner) && (method == null || e.method == method));
         }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method) =>
-            invokes.Any(e => ReferenceEquals(e.owner, owner) && (method == null || e.method == method));
 
         private static void RunTimers()
         {

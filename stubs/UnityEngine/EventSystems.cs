@@ -29,16 +29,8 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        private readonly EventSystem eventSystem;
-
         public BaseEventData(EventSystem eventSystem)
         {
-            this.eventSystem = eventSystem;
-        }
-
-        public GameObject selectedObject
-        {
-            get { return eventSystem != null ? eventSystem.currentSelectedGameObject : null; }
         }
     }
 

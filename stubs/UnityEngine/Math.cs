@@ -296,7 +296,6 @@ namespace UnityEngine
 
         public Vector3 origin { get => m_Origin; set => m_Origin = value; }
         public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-        public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
         public override string ToString() => "Origin: " + m_Origin + ", Dir: " + m_Direction;
     }
 
@@ -337,9 +336,6 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random rng = new System.Random();
-
-        /// <summary>Seeds the generator (Unity's Random.InitState).</summary>
-        public static void InitState(int seed) { rng = new System.Random(seed); }
 
         /// <summary>0..1, both ends included.</summary>
         public static float value => (float)(rng.Next(0, 16777217) / 16777216.0);

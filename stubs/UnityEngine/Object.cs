@@ -9,8 +9,6 @@ namespace UnityEngine
 
     public class Object
     {
-        private static int nextId;
-        private int instanceId = ++nextId;
         private string m_Name;
 
         /// <summary>Set when the object has really been destroyed (end of frame); from then on it compares equal to null.</summary>
@@ -21,8 +19,6 @@ namespace UnityEngine
             get => m_Name;
             set => m_Name = value;
         }
-
-        public int GetInstanceID() => instanceId;
 
         public override string ToString() => (destroyed ? "null" : name) + " (" + GetType().FullName + ")";
 
@@ -44,7 +40,6 @@ namespace UnityEngine
         {
             Object c = (Object)MemberwiseClone();
             c.destroyed = false;
-            c.instanceId = ++nextId;
             return c;
         }
 

@@ -48,13 +48,6 @@ namespace UnityEngine
         public static int GetInt(string key) => GetInt(key, 0);
 
         public static void SetFloat(string key, float value) { Cache[key] = value; }
-        public static float GetFloat(string key, float defaultValue) =>
-            Cache.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
-        public static float GetFloat(string key) => GetFloat(key, 0f);
-
-        public static bool HasKey(string key) => Cache.ContainsKey(key);
-        public static void DeleteKey(string key) { Cache.Remove(key); }
-        public static void DeleteAll() { Cache.Clear(); }
 
         public static void Save()
         {

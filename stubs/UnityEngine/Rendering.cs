@@ -79,59 +79,17 @@ namespace UnityEngine
         public void SetTrigger(string name) { values[name] = true; }
         public void SetBool(string name, bool value) { values[name] = value; }
         public void SetFloat(string name, float value) { values[name] = value; }
-
-        public bool GetBool(string name) => values.TryGetValue(name, out object v) ? v is bool b && b : DefaultOf(name) is bool d && d;
-        public float GetFloat(string name) => values.TryGetValue(name, out object v) && v is float f ? f : DefaultOf(name) is float d ? d : 0f;
-
-        object DefaultOf(string name)
-        {
-            if (runtimeAnimatorController == null) return null;
-            foreach (AnimatorControllerParameter p in runtimeAnimatorController.Declared)
-            {
-                if (p.name != name) continue;
-                switch (p.type)
-                {
-                    case AnimatorControllerParameterType.Float: return p.defaultFloat;
-                    case AnimatorControllerParameterType.Int: return p.defaultInt;
-                    default: return p.defaultBool;
-                }
-            }
-            return null;
-        }
     }
 
-    /// <summary>A sound asset: a name and a length; holds no samples.</summary>
+    /// <summary>A sound asset: a name; holds no samples.</summary>
     public sealed class AudioClip : Object
     {
         AudioClip() { }
-
-        public float length { get; private set; }
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, length = frequency > 0 ? (float)lengthSamples / frequency : 0f };
     }
 
-    /// <summary>Plays nothing. isPlaying follows Play/Stop and the clip's length on game time.</summary>
+    /// <summary>Plays nothing.</summary>
     public class AudioSource : Behaviour
     {
-        public AudioClip clip;
-        public float volume = 1f;
-        public bool loop;
-
-        bool started;
-        float startTime;
-
-        public bool isPlaying =>
-            started && clip != null && (loop || Time.time - startTime < clip.length);
-
-        public void Play()
-        {
-            started = clip != null;
-            startTime = Time.time;
-        }
-
-        public void Stop() { started = false; }
-
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }

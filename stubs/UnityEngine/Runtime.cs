@@ -9,7 +9,7 @@ namespace UnityEngine
     public static class Time
     {
         internal static double timeD, unscaledTimeD, fixedTimeD;
-        internal static float delta, unscaledDelta;
+        internal static float delta;
         internal static int frames;
         internal static bool inFixedStep;
         private static float scale = 1f;
@@ -18,7 +18,6 @@ namespace UnityEngine
         public static float time => (float)(inFixedStep ? fixedTimeD : timeD);
         public static float deltaTime => inFixedStep ? fixedDelta : delta;
         public static float unscaledTime => (float)unscaledTimeD;
-        public static float unscaledDeltaTime => unscaledDelta;
         public static int frameCount => frames;
 
         public static float fixedDeltaTime
@@ -36,7 +35,7 @@ namespace UnityEngine
         internal static void ResetClock()
         {
             timeD = unscaledTimeD = fixedTimeD = 0;
-            delta = unscaledDelta = 0f;
+            delta = 0f;
             frames = 0;
             inFixedStep = false;
             scale = 1f;

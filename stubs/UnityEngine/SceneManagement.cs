@@ -32,7 +32,6 @@ namespace UnityEngine.SceneManagement
         public string name => data?.name;
         public bool isLoaded => data != null && data.isLoaded;
         public int handle => data != null ? data.handle : 0;
-        public int rootCount => data != null ? data.roots.Count : 0;
         public bool IsValid() => data != null && data.isLoaded && !data.isPrefabStore;
 
         public GameObject[] GetRootGameObjects()
@@ -54,8 +53,6 @@ namespace UnityEngine.SceneManagement
     /// scene except the DontDestroyOnLoad objects, an additive one adds a scene.</summary>
     public static class SceneManager
     {
-        public static int sceneCount => EngineHost.loadedScenes.Count;
-
         public static Scene GetActiveScene() => new Scene(EngineHost.ActiveScene());
 
         public static Scene GetSceneByName(string name)
@@ -64,8 +61,6 @@ namespace UnityEngine.SceneManagement
                 if (s.name == name) return new Scene(s);
             return default;
         }
-
-        public static Scene GetSceneAt(int index) => new Scene(EngineHost.loadedScenes[index]);
 
         public static void LoadScene(string sceneName) { EngineHost.RequestLoad(sceneName, LoadSceneMode.Single); }
 

@@ -132,7 +132,6 @@ namespace TMPro
         private OnValidateInput m_OnValidateInput;
         private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         private ContentType m_ContentType = ContentType.Standard;
-        private bool m_Focused;
 
         public TMP_Text textComponent;
         public Graphic placeholder;
@@ -155,8 +154,6 @@ namespace TMPro
             get { return m_ContentType; }
             set { m_ContentType = value; }
         }
-
-        public bool isFocused { get { return m_Focused; } }
 
         public int caretPosition
         {
@@ -201,20 +198,13 @@ namespace TMPro
 
         protected override void OnDisable()
         {
-            m_Focused = false;
             base.OnDisable();
         }
 
         public void ActivateInputField()
         {
             if (!IsActive() || !IsInteractable()) return;
-            m_Focused = true;
             m_CaretPosition = m_Text.Length;
-        }
-
-        public void DeactivateInputField()
-        {
-            m_Focused = false;
         }
 
         public void ForceLabelUpdate()

@@ -44,8 +44,6 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public FillMethod fillMethod { get; set; }
-        /// <summary>For Horizontal: 0 = fills from the left, 1 = from the right.</summary>
-        public int fillOrigin { get; set; }
 
         /// <summary>The shown fraction for Type.Filled, kept in [0,1].</summary>
         public float fillAmount
@@ -197,7 +195,7 @@ namespace UnityEngine.UI
     }
 
     /// <summary>
-    /// Moves content inside the viewport (its own rect when viewport is null). Normalized positions are
+    /// Moves content inside its own rect. Normalized positions are
     /// measured in screen rects: 1 = content's top at the view's top, 0 = its bottom at the view's bottom
     /// (horizontal: 0 = left edges aligned). A left-button drag moves content with the pointer.
     /// </summary>
@@ -205,7 +203,6 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         private RectTransform m_Content;
-        private RectTransform m_Viewport;
         private bool m_Horizontal = true;
         private bool m_Vertical = true;
         private Scrollbar m_HorizontalScrollbar;
@@ -218,15 +215,12 @@ namespace UnityEngine.UI
         private UnityAction<float> m_OnVerticalBar;
 
         public RectTransform content { get { return m_Content; } set { m_Content = value; } }
-        public RectTransform viewport { get { return m_Viewport; } set { m_Viewport = value; } }
-        public bool horizontal { get { return m_Horizontal; } set { m_Horizontal = value; } }
-        public bool vertical { get { return m_Vertical; } set { m_Vertical = value; } }
         public Scrollbar horizontalScrollbar { get { return m_HorizontalScrollbar; } set { m_HorizontalScrollbar = value; } }
         public Scrollbar verticalScrollbar { get { return m_VerticalScrollbar; } set { m_VerticalScrollbar = value; } }
 
         protected RectTransform viewRect
         {
-            get { return m_Viewport != null ? m_Viewport : transform as RectTransform; }
+            get { return transform as RectTransform; }
         }
 
         protected override void OnEnable()

@@ -20,14 +20,12 @@ namespace MMO.Host
         public static readonly Vector2 Min = new Vector2(-15f, -8f), Max = new Vector2(15f, 8f);
 
         // The objects of the current build, for later parts.
-        public static Camera MainCamera { get; private set; }
         public static GameObject Map { get; private set; }            // parent of NPCs and props
-        public static MapBoundary Boundary { get; private set; }      // the village boundary (an asset)
 
         [SceneBuilder(Name, Order = 0)]
         static void Base()
         {
-            MainCamera = Build.MainCamera(0f, 0f, 8.5f);   // shows the whole village (30 x 16)
+            MainCamera(0f, 0f, 8.5f);   // shows the whole village (30 x 16)
             new GameObject("GameManager").AddComponent<GameManager>();
             new GameObject("AudioManager").AddComponent<AudioManager>();
             new GameObject("UISceneLoader").AddComponent<UISceneLoader>().uiSceneName = "UIScene";
@@ -35,14 +33,14 @@ namespace MMO.Host
 
             // A prefab can only point at assets, so the heroes' MapPlayer points at the village
             // boundary kept as an asset of its own.
-            Boundary = Prefab("VillageBoundary").AddComponent<MapBoundary>();
-            Boundary.minBound = Min;
-            Boundary.maxBound = Max;
+            var boundary = Prefab("VillageBoundary").AddComponent<MapBoundary>();
+            boundary.minBound = Min;
+            boundary.maxBound = Max;
 
             var spawner = World("PlayerSpawner", 0f, -1f).AddComponent<PlayerSpawner>();
-            spawner.boyPrefab = Hero("Boy", "hero_boy", Boundary);
-            spawner.girlPrefab = Hero("Girl", "hero_girl", Boundary);
-            spawner.childPrefab = Hero("Child", "hero_child", Boundary);
+            spawner.boyPrefab = Hero("Boy", "hero_boy", boundary);
+            spawner.girlPrefab = Hero("Girl", "hero_girl", boundary);
+            spawner.childPrefab = Hero("Child", "hero_child", boundary);
 
             // Where a teleport back to the village lands (PlayerSpawner's default point name).
             World("ReturnPoint", 2f, -3f).AddComponent<SpawnPoint>();

@@ -12,7 +12,7 @@ namespace MMO.Host
     /// the clock, the toast HUD, the task progress HUD, the settings panel with its open button,
     /// the custom cursor canvas and the EventSystem. Later panels (bag, skills, shop, ...) go in
     /// their own files as <c>partial class UIScene</c> with a <c>[SceneBuilder(UIScene.Name, Order =
-    /// 10..)]</c> static method, parented under <see cref="Canvas"/> (and wired to <see cref="Hud"/>).
+    /// 10..)]</c> static method, parented under <see cref="Canvas"/>.
     /// </summary>
     public static partial class UIScene
     {
@@ -20,7 +20,6 @@ namespace MMO.Host
 
         // The objects of the current build, for later parts.
         public static GameObject Canvas { get; private set; }
-        public static PlayerHUD Hud { get; private set; }
 
         [SceneBuilder(Name, Order = 0)]
         static void Base()
@@ -41,10 +40,10 @@ namespace MMO.Host
             Slider hunger = Slider("HungerBar", hud.transform, 90, -35);
             Button("BagButton", hud.transform, "背包", 20, -95, 140, 50);
             Button("SkillButton", hud.transform, "技能", 180, -95, 140, 50);
-            Hud = hud.AddComponent<PlayerHUD>();
-            Hud.boyPortrait = Blank("head_boy");
-            Hud.girlPortrait = Blank("head_girl");
-            Hud.childPortrait = Blank("head_child");
+            var playerHud = hud.AddComponent<PlayerHUD>();
+            playerHud.boyPortrait = Blank("head_boy");
+            playerHud.girlPortrait = Blank("head_girl");
+            playerHud.childPortrait = Blank("head_child");
 
             // Hovering a bar shows its value in this panel.
             GameObject tips = Stretch(Node("HoverTooltip", c));

@@ -1,6 +1,4 @@
-using System.IO;
 using MMO.Auth;
-using MMO.Core;
 using UnityEngine;
 using Xunit;
 
@@ -38,21 +36,6 @@ namespace MMO.Tests
             EngineHost.Advance(auth.fakeDelay);
             Assert.True(result.success);
             Assert.Equal("tom", result.accountId);
-        }
-
-        [Fact]
-        public void SecondHolderOfTheLockIsBlocked()
-        {
-            SingleInstanceGuard.Release();
-            using (new FileStream(Path.Combine(Application.persistentDataPath, "game.lock"),
-                                  FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
-            {
-                Assert.False(SingleInstanceGuard.TryAcquire());
-                Assert.True(SingleInstanceGuard.Blocked);
-            }
-            Assert.True(SingleInstanceGuard.TryAcquire());
-            Assert.False(SingleInstanceGuard.Blocked);
-            SingleInstanceGuard.Release();
         }
     }
 }

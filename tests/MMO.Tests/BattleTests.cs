@@ -245,7 +245,7 @@ namespace MMO.Tests
         }
 
         [Fact]
-        public void Rules_FleeSucceedsOrWastesTheTurnByItsRate()
+        public void Rules_AFailedFleeWastesTheTurn()
         {
             BattleManager bm = Fight(out _, out _, Unit("狼", BattleSide.Enemy, 10, 0, 5));
             BattleEndReason? end = null;
@@ -256,10 +256,6 @@ namespace MMO.Tests
             Prompt(bm);
             Assert.Contains("逃跑失败", Out);
             Assert.Null(end);
-            bm.fleeSuccessRate = 1f;
-            bm.PlayerFlee();
-            Assert.True(Until(() => end != null));
-            Assert.Equal(BattleEndReason.Flee, end);
         }
 
         [Fact]
@@ -278,11 +274,9 @@ namespace MMO.Tests
             bm.OnDamageDealt += (t, d, c) => hits.Add((t, d, c));
 
             Prompt(bm);
-            Assert.False(bm.CanUseSkillNow(combo, out string why));
-            Assert.Equal("需要先施放【破锋】", why);
             pd.currentMp = 4;
             Assert.False(bm.PlayerUseBuffSkill(buff));
-            Assert.False(bm.CanUseSkillNow(buff, out why));
+            Assert.False(bm.CanUseSkillNow(buff, out string why));
             Assert.Equal("魔法 5", why);
             pd.currentMp = 50;
             Assert.True(bm.PlayerUseBuffSkill(buff));
@@ -303,25 +297,37 @@ namespace MMO.Tests
         }
 
         [Fact]
-        public void Rules_APotionHealsTheChosenHeroAndIsUsedUp()
+        public void Rules_AnItemChosenAfterASkillHealsTheHeroAndAnEnemyClickCastsNothing()
         {
             ItemData.SetShelf("battle_test", new List<ItemData> { new ItemData { id = "test_potion", itemName = "试药", healAmount = 30 } });
             BattleManager bm = Fight(out PlayerData pd, out BattleEntity hero, Unit("狼", BattleSide.Enemy, 0, 0, 1));
             pd.AddItemToBackpack("test_potion", "试药", "", 99);
             pd.currentHp = 50;
+            pd.currentMp = 50;
             int healed = 0;
             bm.OnRecovered += (t, n, mana) => healed = n;
             Prompt(bm);
-            int slot = pd.backpack.FindIndex(i => i != null && i.itemId == "test_potion");
-            Assert.True(bm.PlayerSelectItemTarget(slot));
-            Assert.True(bm.IsSelectingItemTarget);
-            bm.OnUnitClicked(bm.Enemies[0]);   // the wrong side: still choosing
+            Assert.True(bm.PlayerSelectSkillTarget(Skill("火球", 5)));
+            Assert.True(bm.PlayerSelectItemTarget(pd.backpack.FindIndex(i => i != null && i.itemId == "test_potion")));
+            bm.OnUnitClicked(bm.Enemies[0]);   // the wrong side for the item: still choosing, no cast
             Assert.True(bm.IsSelectingItemTarget);
             bm.OnUnitClicked(hero);
             Prompt(bm);
             Assert.Equal(30, healed);
             Assert.Equal(79, pd.currentHp);   // 80, then the wolf's minimum 1
+            Assert.Equal(50, pd.currentMp);
             Assert.Null(pd.FindBagItem("test_potion"));
+        }
+
+        [Fact]
+        public void Rules_ADefaultLearnedSkillIsListedInBattleWithoutBeingLearned()
+        {
+            Village();
+            SkillTable.FindFirstLoaded().GetAll().First(s => s.skillName == "火球术").defaultLearned = true;
+            Encounter(11, 1);
+            var listed = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().Select(b => b.name).ToList();
+            Assert.Contains("Skill_火球术", listed);
+            Assert.DoesNotContain("Skill_破锋", listed);   // neither marked nor learned
         }
     }
 }

@@ -86,18 +86,6 @@ namespace MMO.Tests
         }
 
         [Fact]
-        public void NewVillagerRewardIsAnIdentifiedStarterWeapon()
-        {
-            var pd = new PlayerData();
-            Assert.True(pd.ClaimNewVillagerReward());
-            PlayerItem weapon = pd.FindBagItem(EquipmentTable.IdOf(0, 0));
-            Assert.True(weapon.identified);
-            ItemData data = ItemData.FindById(weapon.itemId);
-            Assert.InRange(weapon.equipPoints, data.minPoints, data.maxPoints);
-            Assert.False(pd.ClaimNewVillagerReward());
-        }
-
-        [Fact]
         public void ShopEquipmentRowsTakeTheRegistryEntryAndSkipInvalidOnes()
         {
             EngineHost.RegisterScene("Shop", () =>

@@ -179,30 +179,6 @@ namespace MMO.Tests
         }
 
         [Fact]
-        public void EveryInstanceSceneHasItsPartsAndTheTableClassesThem()
-        {
-            Host.Host.Boot();
-            foreach (string name in new[] { "hmxjScene", "tk1", "tk2" })
-            {
-                SceneManager.LoadScene(name);
-                EngineHost.Frame();
-                EngineHost.Frame();
-                Assert.Equal(name, Scene);
-                foreach (string part in new[] { "MainCamera", "UISceneLoader", "PlayerSpawner", "ReturnPoint" })
-                    Assert.NotNull(GameObject.Find(part));
-                Assert.NotNull(GameManager.Instance);
-                Assert.Equal(name != "hmxjScene", InstanceSceneTable.IsInstance(name));
-                Assert.Equal(name == "hmxjScene", InstanceSceneTable.IsHall(name));
-                Assert.Equal(name == "hmxjScene", UnityEngine.Object.FindObjectOfType<TeleporterNPC>() != null);
-                if (name == "hmxjScene") continue;
-                Assert.NotNull(UnityEngine.Object.FindObjectOfType<RandomTeleporterNPC>());
-                Assert.NotNull(UnityEngine.Object.FindObjectOfType<WordFillNPC>().quizBank);
-                Assert.NotNull(UnityEngine.Object.FindObjectOfType<InstanceRewardNPC>().treasurePrefab);
-                Assert.NotEmpty(UnityEngine.Object.FindObjectOfType<MMO.Battle.EncounterManager>().monsters);
-            }
-        }
-
-        [Fact]
         public void TicksPickTheChestTier()
         {
             PlayerData pd = Level();

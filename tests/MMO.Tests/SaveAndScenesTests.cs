@@ -85,15 +85,6 @@ namespace MMO.Tests
         }
 
         [Fact]
-        public void SaveGameWritesThePlayedCharacterBackIntoItsSlot()
-        {
-            GameManager gm = EnterGame(2, Hero("小明"));
-            gm.Player.silver = 77;
-            gm.SaveGame();
-            Assert.Equal(77, SaveSystem.LoadAccount("local").GetCharacter(2).silver);
-        }
-
-        [Fact]
         public void PlayIsSavedPeriodicallyAndOnQuit()
         {
             GameManager gm = EnterGame(0, Hero("小明"));

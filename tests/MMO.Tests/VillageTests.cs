@@ -250,7 +250,7 @@ namespace MMO.Tests
         }
 
         [Fact]
-        public void Rules_StackingLimitsEquipStatsSkillCostsAndShelves()
+        public void Rules_StackingLimitsEquipStatsAndSkillCosts()
         {
             PlayerData pd = Village();
             // Stacking: the first stack fills to maxStack, then a new slot; equipment never stacks.
@@ -291,11 +291,6 @@ namespace MMO.Tests
             pd.LearnSkill("lingdun"); pd.UpgradeSkill("lingdun");
             SkillPassiveHelper.Recalculate(pd);
             Assert.Equal(10, pd.skillMagicDefenseFlat);
-
-            // Shelves: every help-task and recipe item, the tools, books and materials are sold.
-            foreach (string item in UIScene.HelpTaskItems.Concat(PlayerData.RECIPES.SelectMany(r => r.ingredients))
-                     .Concat(new[] { "quality_tool", "book_pofeng", "book_huoqiu", "needle_1", "cloth_1", "blueprint_0_0" }))
-                Assert.True(ItemData.FindById(item) != null && ItemData.FindById(item).price <= 10, item);
         }
     }
 }

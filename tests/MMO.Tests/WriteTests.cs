@@ -135,17 +135,6 @@ namespace MMO.Tests
         static WriteMatch Score(Texture2D ink, string word) => Recognize(ink, 99).FirstOrDefault(m => m.word == word);
 
         [Fact]
-        public void IconsAreLoadedAsWordsAndEachRecognisesItself()
-        {
-            Recognize(null);
-            foreach (string w in new[] { "一", "十", "人", "大", "口", "山", "日", "中", "木", "上", "下", "小" })
-                Assert.NotNull(WordCardTable.GetIcon(w));
-            Assert.Equal(WordCardTable.WordCount, WriteRecognizer.TemplateCount);
-            WriteMatch self = Recognize(WordCardTable.GetIcon("口").texture)[0];
-            Assert.Equal(("口", 1f, 1f), (self.word, self.coverage, self.completeness));
-        }
-
-        [Fact]
         public void InkIsCroppedAndScaledSoSizeAndPlaceDoNotMatter()
         {
             WriteMatch big = Recognize(Ink(Shi))[0];

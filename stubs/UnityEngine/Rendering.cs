@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine (not the engine): renderers, Animator and audio, kept as state; they draw and play nothing.
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -52,11 +51,10 @@ namespace UnityEngine
         internal AnimatorControllerParameter[] Declared => declared;
     }
 
-    /// <summary>Plays no animation: keeps the controller and the parameter values set on it.</summary>
+    /// <summary>Plays no animation: keeps the controller; the parameter values set on it go nowhere.</summary>
     public class Animator : Behaviour
     {
         public RuntimeAnimatorController runtimeAnimatorController;
-        readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
         /// <summary>The controller's parameters (copies, as Unity returns), empty without one.</summary>
         public AnimatorControllerParameter[] parameters
@@ -76,9 +74,9 @@ namespace UnityEngine
             }
         }
 
-        public void SetTrigger(string name) { values[name] = true; }
-        public void SetBool(string name, bool value) { values[name] = value; }
-        public void SetFloat(string name, float value) { values[name] = value; }
+        public void SetTrigger(string name) { }
+        public void SetBool(string name, bool value) { }
+        public void SetFloat(string name, float value) { }
     }
 
     /// <summary>A sound asset: a name; holds no samples.</summary>

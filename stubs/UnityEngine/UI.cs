@@ -203,8 +203,6 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         private RectTransform m_Content;
-        private bool m_Horizontal = true;
-        private bool m_Vertical = true;
         private Scrollbar m_HorizontalScrollbar;
         private Scrollbar m_VerticalScrollbar;
 
@@ -311,13 +309,10 @@ namespace UnityEngine.UI
             m_Dragging = false;
         }
 
-        /// <summary>Moves content, keeping the coordinate of an axis that doesn't scroll.</summary>
+        /// <summary>Moves content (both axes scroll).</summary>
         protected virtual void SetContentAnchoredPosition(Vector2 position)
         {
             if (m_Content == null) return;
-            Vector2 current = m_Content.anchoredPosition;
-            if (!m_Horizontal) position.x = current.x;
-            if (!m_Vertical) position.y = current.y;
             m_Content.anchoredPosition = position;
         }
     }

@@ -160,6 +160,7 @@ namespace MMO.Tests
             FightToEnd();
             Assert.True(pd.IsCookSeasoningReady());
             Play("clickat -4.5 -2.5", "wait 3", "click CookNpc", "click DeliverButton", "wait 0.1");
+            if (Text("RewardText").Contains("好运")) Play("wait 3.1");   // a 1% lucky drop toasts first
             Assert.Contains("【盐罐】找回来啦", Text("RewardText"));
 
             pd.cookTaskType = PlayerData.COOK_TASK_SEASONING;
@@ -323,11 +324,16 @@ namespace MMO.Tests
         public void Rules_ADefaultLearnedSkillIsListedInBattleWithoutBeingLearned()
         {
             Village();
-            SkillTable.FindFirstLoaded().GetAll().First(s => s.skillName == "火球术").defaultLearned = true;
-            Encounter(11, 1);
-            var listed = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().Select(b => b.name).ToList();
-            Assert.Contains("Skill_火球术", listed);
-            Assert.DoesNotContain("Skill_破锋", listed);   // neither marked nor learned
+            SkillData fire = SkillTable.FindFirstLoaded().GetAll().First(s => s.skillName == "火球术");
+            fire.defaultLearned = true;   // the host's skills are assets shared by every test: set back below
+            try
+            {
+                Encounter(11, 1);
+                var listed = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().Select(b => b.name).ToList();
+                Assert.Contains("Skill_火球术", listed);
+                Assert.DoesNotContain("Skill_破锋", listed);   // neither marked nor learned
+            }
+            finally { fire.defaultLearned = false; }
         }
     }
 }

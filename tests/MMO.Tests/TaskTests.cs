@@ -32,6 +32,8 @@ namespace MMO.Tests
             Play("wait 3.2");
             Play(lines);
             Play("wait 0.1");
+            // A lucky drop (1% of cook completions) toasts before the reward: read the toast after it.
+            if (Shown("RewardText") && Text("RewardText").Contains("好运")) Play("wait 3.1");
             return Shown("RewardText") ? Text("RewardText") : "";
         }
 

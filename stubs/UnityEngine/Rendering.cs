@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (not the engine): renderers, Animator and audio, kept as state; they draw and play nothing.
+// Stand-in for the Unity engine (not the engine): renderers, Animator and audio; they draw and play nothing, and renderers keep their settings.
 
 namespace UnityEngine
 {

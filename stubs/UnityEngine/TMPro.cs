@@ -196,11 +196,6 @@ namespace TMPro
             UpdateLabel();
         }
 
-        protected override void OnDisable()
-        {
-            base.OnDisable();
-        }
-
         public void ActivateInputField()
         {
             if (!IsActive() || !IsInteractable()) return;

@@ -122,6 +122,7 @@ namespace MMO.Battle
                 {
                     buffs[i].remainingTurns = buff.remainingTurns;
                     buffs[i].physDamagePct = buff.physDamagePct;
+                    buffs[i].magicDamagePct = buff.magicDamagePct;
                     buffs[i].icon = buff.icon;
                     buffs[i].displayName = buff.displayName;
                     return;

@@ -486,6 +486,14 @@ namespace MMO.Battle
                         if (t2 == null) yield break;
                         if (t2 != cmd.target)
                             Log($"{unit.displayName} 原定目标已倒下，改为对 {t2.displayName} 使用【{skill.skillName}】！");
+                        // 需要前置状态的技能：出手时身上已没有该状态 → 施展失败
+                        if (!HasRequiredBuff(unit, skill))
+                        {
+                            // This runs before the mana deduction below, so a skill that fails
+                            // this buff check costs no mana.
+                            Log($"{unit.displayName} 身上已没有【{skill.requiredBuff.skillName}】状态，【{skill.skillName}】施展失败！");
+                            break;
+                        }
                         // 魔法值在结算阶段扣除
                         var playerForMp = GameManager.Instance != null ? GameManager.Instance.Player : null;
                         // Mana is checked again at resolution because earlier actions this turn
@@ -501,14 +509,6 @@ namespace MMO.Battle
                             }
                             playerForMp.currentMp = mp - skill.mpCost;
                             Log($"{unit.displayName} 消耗 {skill.mpCost} 点魔法值施展【{skill.skillName}】（剩余 {playerForMp.currentMp}）。");
-                        }
-                        // 需要前置状态的技能：出手时身上已没有该状态 → 施展失败
-                        if (!HasRequiredBuff(unit, skill))
-                        {
-                            // Mana was already deducted above, so a skill that fails this buff
-                            // check still costs its mana.
-                            Log($"{unit.displayName} 身上已没有【{skill.requiredBuff.skillName}】状态，【{skill.skillName}】施展失败！");
-                            break;
                         }
                         if (skill.isGroupAttack)
                             yield return StartCoroutine(skill.isMagic

@@ -107,8 +107,10 @@ namespace MMO.Battle
                 // The flag is cleared before use, so a later Start does not repeat the return
                 // placement. Reset below clears the other fields afterwards.
                 BattleContext.justReturned = false;
-                // While protectTimer is above 0, OnTriggerStay2D does not count stay time.
-                protectTimer = returnProtectTime;
+                // While protectTimer is above 0, OnTriggerStay2D does not count stay time. Every
+                // zone gets it, since the zone that takes the flag may not be the one at returnTo.
+                foreach (EncounterManager zone in FindObjectsOfType<EncounterManager>())
+                    zone.protectTimer = zone.returnProtectTime;
                 Vector3 returnTo;
                 if (BattleContext.returnToSpawn)
                 {

@@ -62,7 +62,10 @@ namespace MMO.Gameplay
             if (dlg != null)
                 dlg.isDynamic = true;
             else
+            {
                 Debug.LogError("[CookNPC] cookDialogPrefab 上没挂 CookPanel 脚本，请检查拖的是不是厨师对话框预制体", this);
+                Destroy(go);
+            }
             return dlg;
         }
 

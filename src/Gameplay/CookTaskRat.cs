@@ -182,6 +182,7 @@ namespace MMO.Gameplay
             else
             {
                 Debug.LogError("[CookTaskRat] ratDialogPrefab 上没挂 RatDialogPanel 脚本，请检查拖的是不是老鼠对话框预制体", this);
+                Destroy(go);
             }
             return panel;
         }

@@ -177,6 +177,7 @@ namespace MMO.Gameplay
             else
             {
                 Debug.LogError("[InstanceRewardNPC] dialogPrefab 上没挂 InstanceRewardPanel 脚本，请检查拖的是不是兑换框预制体", this);
+                Destroy(go);
             }
             return panel;
         }

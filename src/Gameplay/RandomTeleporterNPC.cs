@@ -171,7 +171,7 @@ namespace MMO.Gameplay
             var p = go.GetComponent<TeleportConfirmPanel>();
             // 标成动态实例
             if (p != null) p.isDynamic = true;
-            else Debug.LogError("[RandomTeleporterNPC] dialogPrefab 上没挂 TeleportConfirmPanel 脚本，请检查拖的是不是传送确认框预制体", this);
+            else { Debug.LogError("[RandomTeleporterNPC] dialogPrefab 上没挂 TeleportConfirmPanel 脚本，请检查拖的是不是传送确认框预制体", this); Destroy(go); }
             return p;
         }
 

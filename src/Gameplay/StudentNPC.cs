@@ -86,7 +86,7 @@ namespace MMO.Gameplay
 
             StudentDialogPanel panel = go.GetComponent<StudentDialogPanel>();
             if (panel != null) panel.isDynamic = true;
-            else Debug.LogError("[StudentNPC] studentDialogPrefab 上没挂 StudentDialogPanel 脚本，请检查拖的是不是学生对话框预制体", this);
+            else { Debug.LogError("[StudentNPC] studentDialogPrefab 上没挂 StudentDialogPanel 脚本，请检查拖的是不是学生对话框预制体", this); Object.Destroy(go); }
             return panel;
         }
 

@@ -125,7 +125,7 @@ namespace MMO.Gameplay
 
             TeleportConfirmPanel panel = go.GetComponent<TeleportConfirmPanel>();
             if (panel != null) panel.isDynamic = true;
-            else Debug.LogError("[TeleporterNPC] dialogPrefab 上没挂 TeleportConfirmPanel 脚本，请检查拖的是不是传送确认框预制体", this);
+            else { Debug.LogError("[TeleporterNPC] dialogPrefab 上没挂 TeleportConfirmPanel 脚本，请检查拖的是不是传送确认框预制体", this); Object.Destroy(go); }
             return panel;
         }
 

@@ -78,7 +78,7 @@ namespace MMO.Gameplay
 
             VillagerDialogPanel panel = go.GetComponent<VillagerDialogPanel>();
             if (panel != null) panel.isDynamic = true;
-            else Debug.LogError("[VillagerNPC] villagerDialogPrefab 上没挂 VillagerDialogPanel 脚本，请检查拖的是不是村民对话框预制体", this);
+            else { Debug.LogError("[VillagerNPC] villagerDialogPrefab 上没挂 VillagerDialogPanel 脚本，请检查拖的是不是村民对话框预制体", this); Object.Destroy(go); }
             return panel;
         }
 

@@ -415,22 +415,21 @@ namespace MMO.Gameplay
 
             // 全部填对：记账号进度 + 发奖励（1 个对勾）
             var pd = GameManager.Instance != null ? GameManager.Instance.Player : null;
-            // Cleared is recorded whether or not the token fits in the backpack.
-            if (pd != null)
-            {
-                // 通过 → 记为已答对
-                pd.MarkInstanceQuizCleared(QuizId);
-            }
+            // Cleared is recorded only once the token fits in the backpack; a full backpack
+            // leaves the quiz open, to submit again after clearing a slot.
             // 「对勾」：攒着找文墨先生换宝箱
             if (pd != null)
             {
                 if (pd.AddItemToBackpack("对勾", "对勾", "副本答题凭证，攒着找文墨先生换宝箱", 99))
                 {
+                    // 通过 → 记为已答对
+                    pd.MarkInstanceQuizCleared(QuizId);
                     BattleRewardHUD.ShowMessage("答对啦！获得【对勾】×1（攒满 8 个换最好的宝箱）");
                 }
                 else
                 {
                     BattleRewardHUD.ShowMessage("背包满了，【对勾】没发出来，请清理背包！");
+                    return;
                 }
             }
 
@@ -498,7 +497,7 @@ namespace MMO.Gameplay
             var wordPanel = instance.GetComponent<MMO.UI.WordFillPanel>();
             // 动态实例化的面板标记为 isDynamic
             if (wordPanel != null) wordPanel.isDynamic = true;
-            else Debug.LogError($"[WordFillNPC] 面板预制体「{prefab.name}」上没挂 WordFillPanel 脚本，请检查拖的是不是答题面板预制体", this);
+            else { Debug.LogError($"[WordFillNPC] 面板预制体「{prefab.name}」上没挂 WordFillPanel 脚本，请检查拖的是不是答题面板预制体", this); Destroy(instance); }
             return wordPanel;
         }
 
@@ -517,7 +516,10 @@ namespace MMO.Gameplay
 
             var confirm = instance.GetComponent<MMO.UI.TeleportConfirmPanel>();
             if (confirm == null)
+            {
                 Debug.LogError($"[WordFillNPC] 确认框预制体「{confirmPrefab.name}」上没挂 TeleportConfirmPanel 脚本，请检查拖的是不是确认框预制体（可以直接复制传送 NPC 用的那个）", this);
+                Destroy(instance);
+            }
 
             return confirm;
         }

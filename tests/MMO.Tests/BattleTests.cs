@@ -295,6 +295,11 @@ namespace MMO.Tests
             bm.OnUnitClicked(bm.Enemies[1]);
             Prompt(bm);
             Assert.Equal(3, hits.Where(h => h.Item1 != hero).Select(h => h.Item1).Distinct().Count());
+
+            var caster = Unit("法师", BattleSide.Player, 0, 0, 1);   // a buff cast again takes the new strengths
+            caster.ApplyBuff(new BattleBuff("聚灵", "聚灵", null, 0f, 0.2f, 2));
+            caster.ApplyBuff(new BattleBuff("聚灵", "聚灵", null, 0f, 0.5f, 3));
+            Assert.Equal(1.5f, caster.GetMagicDamageMultiplier());
         }
 
         [Fact]

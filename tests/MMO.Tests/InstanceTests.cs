@@ -197,6 +197,23 @@ namespace MMO.Tests
         }
 
         [Fact]
+        public void AFullBagKeepsTheQuizOpenUntilTheTickFits()
+        {
+            PlayerData pd = Level(2);   // 小
+            Give(pd, Card('小'));
+            Play("click QuizNpc", "click TeleportButton", "click BagButton", "rclick Slot_字卡_小");
+            for (int i = 0; pd.AddItemToBackpack("石" + i, "石", "", 1); i++) { }
+            Play("click WordSubmitButton");
+            Assert.True(Toast("背包满了"));
+            Assert.False(pd.GetInstanceQuiz("tk1_QuizNpc").cleared);
+            Assert.True(Shown("QuizNpc"));
+            pd.ClearBagSlot(pd.backpack.FindIndex(i => i != null && i.itemId == "石0"));
+            Play("click WordSubmitButton");
+            Assert.Equal(1, pd.CountIngredientInBag("对勾"));
+            Assert.True(pd.GetInstanceQuiz("tk1_QuizNpc").cleared);
+        }
+
+        [Fact]
         public void QuizStateIsKeptBetweenLevelsAndResetInTheHall()
         {
             PlayerData pd = Level(1);   // 人口

@@ -249,6 +249,8 @@ namespace MMO.Battle
             Log("战斗开始！" + (MonsterData != null ? MonsterData.monsterName : "敌人") + " 出现了！");
             yield return new WaitForSeconds(0.5f);
 
+            // A side that starts with no living unit (a hero saved at 0 HP) ends the battle at once.
+            CheckResult();
             while (!battleEnded)
             {
                 yield return StartCoroutine(RunTurn());

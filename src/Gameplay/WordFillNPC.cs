@@ -415,6 +415,14 @@ namespace MMO.Gameplay
 
             // 全部填对：记账号进度 + 发奖励（1 个对勾）
             var pd = GameManager.Instance != null ? GameManager.Instance.Player : null;
+            // A quiz whose panel was left before it closed itself is cleared already: it closes
+            // again without a second tick.
+            var done = pd != null ? pd.GetInstanceQuiz(QuizId) : null;
+            if (done != null && done.cleared)
+            {
+                panel.ShowResultAndClose(correctText, resultCloseDelay, DestroySelf);
+                return;
+            }
             // Cleared is recorded only once the token fits in the backpack; a full backpack
             // leaves the quiz open, to submit again after clearing a slot.
             // 「对勾」：攒着找文墨先生换宝箱

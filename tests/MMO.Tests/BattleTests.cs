@@ -326,6 +326,17 @@ namespace MMO.Tests
         }
 
         [Fact]
+        public void Rules_AHeroLoadedAtZeroHpLosesAtOnceAndIsRevived()
+        {
+            PlayerData pd = Village();
+            pd.currentHp = 0;   // as saved by a quit during the hero's death animation
+            Play("clickat 11 1");
+            Assert.True(Until(() => Scene == "BattleScene", 30f));
+            Assert.True(Until(() => Scene == "Game Scene", 30f));
+            Assert.Equal(pd.MaxHp, pd.currentHp);
+        }
+
+        [Fact]
         public void Rules_ADefaultLearnedSkillIsListedInBattleWithoutBeingLearned()
         {
             Village();

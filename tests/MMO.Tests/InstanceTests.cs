@@ -214,6 +214,17 @@ namespace MMO.Tests
         }
 
         [Fact]
+        public void AnAnswerLeftBeforeThePanelClosesIsNotPaidAgain()
+        {
+            PlayerData pd = Level(2);   // 小
+            Give(pd, Card('小'));
+            Play("click QuizNpc", "click TeleportButton", "click BagButton", "rclick Slot_字卡_小", "click WordSubmitButton",
+                 "click WordLeaveButton", "click BagCloseButton", "click QuizNpc", "click TeleportButton", "click WordSubmitButton", "wait 2.5");
+            Assert.Equal(1, pd.CountIngredientInBag("对勾"));
+            Assert.False(Shown("QuizNpc"));
+        }
+
+        [Fact]
         public void QuizStateIsKeptBetweenLevelsAndResetInTheHall()
         {
             PlayerData pd = Level(1);   // 人口

@@ -213,6 +213,8 @@ namespace MMO.Core
         // ====== 每日限购 ======
         public void EnsureDailyBuyReset()
         {
+            if (dailyBuys == null)
+                dailyBuys = new List<DailyBuyCount>();
             // Dates are local-time strings compared for equality. Any change of day, in either
             // direction, triggers the reset.
             string today = DateTime.Now.ToString("yyyy-MM-dd");
@@ -915,10 +917,10 @@ namespace MMO.Core
             var previous = equipped[equipType];
             backpack[bagSlot] = previous;
             equipped[equipType] = fromBag;
-            // The old item's stats come off before the new item's go on. With the same stats on
-            // both items, the totals are unchanged.
-            ApplyEquipStats(previous, equipType, -1);
+            // The new item's stats go on before the old item's come off, so the HP/MP clamp only
+            // sees the final maximum. With the same stats on both items, the totals are unchanged.
             ApplyEquipStats(fromBag, equipType, 1);
+            ApplyEquipStats(previous, equipType, -1);
         }
 
         public bool UnequipToBag(int equipType)

@@ -421,11 +421,11 @@ namespace MMO.Core
             }
         }
 
-        /// <summary>扫描 accounts/ 下全部账号文件，把所有已用名字整合成一份新的索引并落盘。
+        /// <summary>扫描 accounts/ 下全部账号文件，把所有已用名字并入现有索引并落盘（已登记的名字保留）。
         /// 索引文件丢了（删档/误删）也能自动重建。</summary>
         public static NameIndexData RebuildNameIndexFromAccounts()
         {
-            NameIndexData data = new NameIndexData();
+            NameIndexData data = LoadNameIndex();
             try
             {
                 if (Directory.Exists(AccountsDir))

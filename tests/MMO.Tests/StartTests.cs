@@ -87,6 +87,7 @@ namespace MMO.Tests
             Assert.Contains("Girl  <hero_girl>", village);
             Assert.Contains("NameText  \"阿福ok12345678\"", village);
             Assert.Equal("阿福ok12345678", SaveSystem.LoadAccount("local").GetCharacter(0).playerName);
+            Assert.True(SaveSystem.IsPlayerNameTaken("阿"));   // the name checks kept the registered name
         }
 
         [Fact]

@@ -109,6 +109,8 @@ namespace MMO.Tests
             PlayerItem high = EquipmentTable.Create(0, 10);
             EquipmentTable.Identify(high);
             pd.AddEquipment(high);
+            PlayerItem[] belts = { EquipmentTable.Create(3, 0), EquipmentTable.Create(3, 0) };
+            foreach (PlayerItem b in belts) { b.identified = true; b.equipPoints = 2; pd.AddEquipment(b); }
             pd.currentHp = 10;
             Play("wait 120");   // hunger drops one point a minute
             Assert.Equal(98, pd.currentHunger);
@@ -141,6 +143,12 @@ namespace MMO.Tests
             Play("rclick WeaponSlot");
             Assert.Null(pd.GetEquipped(0));
             Assert.Equal(attack, pd.PhysAttack);
+            // An even swap of HP gear at full HP keeps every point.
+            Play("rclick Slot_equip_3_0");
+            pd.currentHp = pd.MaxHp;
+            Play("rclick Slot_equip_3_0");
+            Assert.Same(belts[1], pd.GetEquipped(3));
+            Assert.Equal(pd.MaxHp, pd.currentHp);
             Play("rclick Slot_equip_0_10");
             Assert.Equal("10级才能穿", Text("BagHint"));
 

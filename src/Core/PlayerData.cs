@@ -458,9 +458,8 @@ namespace MMO.Core
         // 任务失败也计入今日次数
         public void FailTask()
         {
-            // Stamping today's date here means an EnsureDailyTaskReset later the same day keeps
-            // this count.
-            todayTaskCount++;
+            // The claim already counted this task, so a failure takes no second slot. Stamping
+            // today's date here means an EnsureDailyTaskReset later the same day keeps the count.
             lastTaskDate = DateTime.Now.ToString("yyyy-MM-dd");
             ClearTaskFields();
         }

@@ -156,10 +156,10 @@ namespace MMO.Core
                     }
                     catch (Exception)
                     {
-                        // 极端情况下回退为"复制 + 删除临时"，仍然尽量不破坏旧档
+                        // 极端情况下回退为"复制 + 删除临时"，仍然尽量不破坏旧档：旧主档先复制成 .bak
+                        try { File.Copy(path, bak, true); } catch { }
                         File.Copy(tmp, path, true);
                         try { File.Delete(tmp); } catch { }
-                        try { File.Copy(path, bak, true); } catch { }
                     }
                 }
                 else

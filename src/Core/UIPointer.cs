@@ -44,7 +44,11 @@ namespace MMO.Core
             if (es.IsPointerOverGameObject())
                 return true;
 
-            // The last resort is a direct raycast at the current pointer position.
+            // The last resort is a direct raycast at the current pointer position. A first touch
+            // that is lifting or cancelled is not raycast, for the same reason as in the loop.
+            if (Input.touchCount > 0 &&
+                (Input.GetTouch(0).phase == TouchPhase.Ended || Input.GetTouch(0).phase == TouchPhase.Canceled))
+                return false;
             return RaycastUIAt(ScreenPosition);
         }
 

@@ -60,7 +60,7 @@ namespace MMO.Core
                 itemName = NAME,
                 price = 0,
                 effectText = "",
-                description = DESCRIPTION,
+                description = Description,
                 icon = null,
                 maxStack = MAX_STACK
             });

@@ -117,7 +117,7 @@ namespace MMO.Tests
             q = (QuizQuestion)Build.Get(Host.Host.Find("QuizPanel(动态)").GetComponent<QuizPanel>(), "currentQuestion");
             Play($"click OptionButton{(q.correctIndex + 1) % 4 + 1}");
             Assert.Equal("答错了！", Text("QuestionText"));
-            Assert.Equal((2, PlayerData.TASK_TYPE_NONE, 3), (pd.silver, pd.taskType, pd.todayTaskCount));
+            Assert.Equal((2, PlayerData.TASK_TYPE_NONE, 2), (pd.silver, pd.taskType, pd.todayTaskCount));
         }
 
         [Fact]
@@ -150,8 +150,8 @@ namespace MMO.Tests
         public void Rules_DailyResetLimitsRewardsByLevelAndCompletion()
         {
             var pd = new PlayerData();
-            // Limits: 20 village claims a day (a failed task counts too), 20 cook claims.
-            for (int i = 0; i < 19; i++) Assert.True(pd.ClaimStudyTask(L("明轩")));
+            // Limits: 20 village claims a day (a failed task counts once, by its claim), 20 cook claims.
+            for (int i = 0; i < 20; i++) Assert.True(pd.ClaimStudyTask(L("明轩")));
             pd.FailTask();
             Assert.Equal(20, pd.todayTaskCount);
             Assert.False(pd.ClaimGuardTask(L("公鸡")) || pd.ClaimHelpTask(L("王大妈")) || pd.ClaimStudyTask(L("明轩")));

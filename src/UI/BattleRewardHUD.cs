@@ -40,6 +40,13 @@ namespace MMO.UI
                 rewardText.gameObject.SetActive(false);
         }
 
+        private void OnEnable()
+        {
+            // Deactivating the HUD stops HideAfterDelay: a message left showing gets its full time
+            // again, so showRoutine is cleared in the end and the queue moves on.
+            showRoutine = rewardText != null && rewardText.gameObject.activeSelf ? StartCoroutine(HideAfterDelay()) : null;
+        }
+
         private void Update()
         {
             // Only one message shows at a time. The next is dequeued only after HideAfterDelay has

@@ -81,6 +81,9 @@ namespace MMO.UI
         private bool confirmed;
         private int previewUnassigned;
         private int[] previewPoints;
+        // What the preview started from, so Confirm adds only the edits to points granted meanwhile.
+        private int syncedUnassigned;
+        private int[] syncedPoints;
         /// <summary>
         /// Set by any add or minus click. It stops the once-per-second resync from overwriting
         /// unconfirmed clicks.
@@ -300,6 +303,8 @@ namespace MMO.UI
                 previewPoints[0] = 10; previewPoints[1] = 10; previewPoints[2] = 10; previewPoints[3] = 10;
                 previewPoints[4] = 10; previewPoints[5] = 10; previewPoints[6] = 10; previewPoints[7] = 10;
             }
+            syncedUnassigned = previewUnassigned;
+            syncedPoints = (int[])previewPoints.Clone();
         }
 
         private void OnAddPoint(int attrIndex, int delta)
@@ -332,25 +337,27 @@ namespace MMO.UI
         }
 
         /// <summary>
-        /// Writes all eight values and the remaining count together, then locks the panel until it
-        /// is reopened or levelled up.
+        /// Adds the edits to all eight values and the remaining count together, so points granted
+        /// elsewhere since the preview began are kept, then locks the panel until it is reopened or
+        /// levelled up.
         /// </summary>
         private void OnConfirmClicked()
         {
             if (data == null || confirmed) return;
 
-            data.pointConstitution = previewPoints[ATTR_CONSTITUTION];
-            data.pointMagic = previewPoints[ATTR_MAGIC];
-            data.pointStrength = previewPoints[ATTR_STRENGTH];
-            data.pointSpirit = previewPoints[ATTR_SPIRIT];
-            data.pointPhysicalDefense = previewPoints[ATTR_PHYS_DEF];
-            data.pointMagicDefense = previewPoints[ATTR_MAGIC_DEF];
-            data.pointAgility = previewPoints[ATTR_AGILITY];
-            data.pointHealing = previewPoints[ATTR_HEALING];
-            data.unassignedPoints = previewUnassigned;
+            data.pointConstitution += previewPoints[ATTR_CONSTITUTION] - syncedPoints[ATTR_CONSTITUTION];
+            data.pointMagic += previewPoints[ATTR_MAGIC] - syncedPoints[ATTR_MAGIC];
+            data.pointStrength += previewPoints[ATTR_STRENGTH] - syncedPoints[ATTR_STRENGTH];
+            data.pointSpirit += previewPoints[ATTR_SPIRIT] - syncedPoints[ATTR_SPIRIT];
+            data.pointPhysicalDefense += previewPoints[ATTR_PHYS_DEF] - syncedPoints[ATTR_PHYS_DEF];
+            data.pointMagicDefense += previewPoints[ATTR_MAGIC_DEF] - syncedPoints[ATTR_MAGIC_DEF];
+            data.pointAgility += previewPoints[ATTR_AGILITY] - syncedPoints[ATTR_AGILITY];
+            data.pointHealing += previewPoints[ATTR_HEALING] - syncedPoints[ATTR_HEALING];
+            data.unassignedPoints += previewUnassigned - syncedUnassigned;
 
             confirmed = true;
             hasPreviewEdits = false;
+            SyncPreviewFromData();
             Debug.Log($"[CharacterInfoPanel] 已确认加点，剩余可分配点: {previewUnassigned}");
             RefreshAll();
         }

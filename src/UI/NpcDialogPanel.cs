@@ -139,6 +139,8 @@ namespace MMO.UI
             // than clearing it.
             if (portraitImage != null && portrait != null) portraitImage.sprite = portrait;
             if (dialogText != null && !string.IsNullOrEmpty(dialog)) dialogText.text = dialog;
+            // On the first Open, Start has not run yet, so the player is looked up here too.
+            if (player == null) player = FindObjectOfType<PlayerController>();
             if (player != null) player.StopMoving();   // 弹窗一开就停住角色，防止误操作移动
         }
 

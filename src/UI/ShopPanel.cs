@@ -127,6 +127,8 @@ namespace MMO.UI
                 panelRoot.SetActive(true);
 
             RebuildList();
+            // On the first Open, Start has not run yet, so the player is looked up here too.
+            if (player == null) player = FindObjectOfType<PlayerController>();
             if (player != null) player.StopMoving();
         }
 

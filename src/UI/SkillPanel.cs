@@ -209,6 +209,10 @@ namespace MMO.UI
             // 战斗中不让学技能
             if (FindObjectOfType<BattleManager>() != null)
             {
+                // The pages left from the last opening are hidden, so only the hint shows.
+                if (categoryPage != null) categoryPage.SetActive(false);
+                if (skillPage != null) skillPage.SetActive(false);
+                HideRowPages();
                 ShowHint(battleBlockedText);
                 return;
             }

@@ -114,6 +114,15 @@ namespace MMO.Tests
             Assert.Contains("RewardText  \"第一条\"", Play("wait 0.1", "show BattleRewardHUD"));
             Assert.Contains("RewardText  \"第二条\"", Play("wait 3", "show BattleRewardHUD"));
             Assert.DoesNotContain("RewardText", Play("wait 3.1", "show BattleRewardHUD"));
+
+            // The HUD switched off and on again while a toast shows: that toast ends, the next follows.
+            BattleRewardHUD.ShowMessage("第三条");
+            BattleRewardHUD.ShowMessage("第四条");
+            var toasts = Host.Find("BattleRewardHUD");
+            Play("wait 0.1");
+            toasts.SetActive(false);
+            toasts.SetActive(true);
+            Assert.Contains("RewardText  \"第四条\"", Play("wait 3.1", "show BattleRewardHUD"));
         }
 
         [Fact]
@@ -181,8 +190,10 @@ namespace MMO.Tests
 
             Host.Boot();
             EnterVillage();
-            Play("click SettingsButton");
+            Play("click SettingsButton", "click ResetSaveButton", "click SettingsPanel/CloseButton", "wait 11", "click SettingsButton");
+            Assert.Contains("Text  \"重置本地存档\"", Play("show ResetSaveButton"));   // the ask ran out while closed
             Assert.Contains("Text  \"确认清空？\"", Play("click ResetSaveButton", "show ResetSaveButton"));
+            Assert.False(Host.Quit);
             Play("click ResetSaveButton");
             PropertyInfo suppress = typeof(SaveSystem).GetProperty("SuppressSave");
             try

@@ -40,7 +40,10 @@ namespace MMO.Tests
             Play("click TaskBoardNpc", "wait 1");
             Assert.Contains("离得太远", Text("BagHint"));
             Assert.True(Vector3.Distance(start, hero.position) < 0.01f);   // the click didn't walk the hero
-            Play("click DrugstoreNpc");
+            Play("clickat -2 -1", "wait 0.1", "click DrugstoreNpc");
+            Vector3 stopped = hero.position;
+            Play("wait 0.5");
+            Assert.True(stopped.x < -0.3f && Vector3.Distance(stopped, hero.position) < 0.01f);   // the first dialog stops the walk
             Assert.Equal("药店老板", Text("NpcNameText"));
             Assert.Contains("要买点什么", Text("DialogText"));
             Play("click LeaveButton");
@@ -80,7 +83,12 @@ namespace MMO.Tests
         {
             PlayerData pd = Village();
             pd.silver = 5;
-            Play("click DrugstoreNpc", "click BuyButton", "click Slot_金创药", "click ShopBuyButton");
+            PlayerController hero = UnityEngine.Object.FindObjectOfType<PlayerController>();
+            Play("click DrugstoreNpc");
+            hero.SetTarget(new Vector2(-4, -1));                     // walking, as a path-finder sets it
+            Play("click BuyButton");
+            Assert.False(hero.IsMoving);                             // the first shop stops it
+            Play("click Slot_金创药", "click ShopBuyButton");
             Assert.Equal(3, pd.silver);
             Assert.Equal(1, Count(pd, "金创药"));
             Assert.Equal("购买成功！", Text("ShopHintText"));
@@ -216,6 +224,7 @@ namespace MMO.Tests
             new GameObject("BattleManager").AddComponent<BattleManager>();
             Play("click SkillButton");
             Assert.Equal("战斗中不能学习技能", Text("SkillHint"));
+            Assert.False(Shown("CategoryPage") || Shown("SkillPage"));   // no page left open to learn from
         }
 
         [Fact]
@@ -236,6 +245,13 @@ namespace MMO.Tests
             Play("click ConfirmButton");
             Assert.Equal(12, pd.pointStrength);
             Assert.Equal(5, pd.unassignedPoints);
+
+            // Points granted elsewhere while an edit waits are kept by Confirm.
+            Play("click CharInfoCloseButton", "click PortraitButton", "click StrengthAdd");
+            pd.LevelUp();
+            Play("click ConfirmButton");
+            Assert.Equal(14, pd.pointStrength);
+            Assert.Equal(10, pd.unassignedPoints);
         }
 
         [Fact]

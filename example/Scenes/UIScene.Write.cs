@@ -42,11 +42,12 @@ namespace MMO.Host
             panel.SetActive(false);
         }
 
-        /// <summary>A candidate card: a Button with the word's icon and the word below it.</summary>
+        /// <summary>A candidate card: a standard Button with its own background Image, the word's icon and the word below it.</summary>
         static GameObject CandidateCard()
         {
             GameObject card = Prefab("CandidateCard", typeof(RectTransform));
             ((RectTransform)card.transform).sizeDelta = new Vector2(90, 90);
+            card.AddComponent<Image>().sprite = Blank("candidate_background");
             Image("Icon", card.transform, "word_placeholder", 0, 10, 64, 64);
             Text("Word", card.transform, "", 0, -35, 90, 30);
             card.AddComponent<Button>();

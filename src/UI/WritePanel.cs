@@ -150,6 +150,7 @@ namespace MMO.UI
         void OnDestroy()
         {
             allPanels.Remove(this);
+            if (ink != null) Destroy(ink);
         }
 
         // ---------------- 流程 ----------------
@@ -305,7 +306,8 @@ namespace MMO.UI
                 go.SetActive(true);
                 spawned.Add(go);
 
-                var img = go.GetComponentInChildren<Image>();
+                // The word icon is the child Image; the card's own background Image keeps its sprite.
+                var img = Array.Find(go.GetComponentsInChildren<Image>(), i => i.gameObject != go);
                 if (img != null)
                 {
                     var sprite = WordCardTable.GetIcon(m.word);

@@ -67,6 +67,9 @@ namespace MMO.Tests
             string[] words = Host.Host.Find("CandidateRoot").GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
             Assert.InRange(words.Length, 1, 3);
             Assert.Equal("大", words[0]);
+            string card = Play("show CandidateCard(Clone)");
+            Assert.Contains("CandidateCard(Clone)  [button]  <candidate_background>", card);   // the button keeps its background
+            Assert.Contains("Icon  <大>", card);                                                // the word goes on the icon
             Play("click CandidateCard(Clone)");
             Assert.False(WritePanel.IsOpen);
             Assert.Equal(1, pd.CountIngredientInBag(WriteMaterialTable.ID));

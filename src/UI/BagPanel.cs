@@ -1054,9 +1054,10 @@ namespace MMO.UI
             // Dropping onto the source slot counts as a cancel, so the icon is restored.
             if (targetSlot == dragFromSlot) { CancelDrag(); return; }
             bool placed = pd.PlaceBagItem(dragFromSlot, targetSlot);
+            // A refused move restores the source icon here; EndDragCleanup does not.
+            if (!placed) RestoreSlotIcon(dragFromSlot);
             EndDragCleanup();
-            // On success the rebuild redraws both slots. EndDragCleanup does not restore the
-            // source icon's alpha, and without a rebuild nothing else does.
+            // On success the rebuild redraws both slots.
             if (placed) RebuildList();
         }
 

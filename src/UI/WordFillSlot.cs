@@ -141,6 +141,8 @@ namespace MMO.UI
         {
             locked = true;
             // Only the flag and frame change. The word has to be set separately through SetWord.
+            // A running wrong flash is stopped so it cannot repaint the frame afterwards.
+            if (flashRoutine != null) { StopCoroutine(flashRoutine); flashRoutine = null; }
             if (frame != null) frame.color = correctColor;
         }
 

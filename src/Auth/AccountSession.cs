@@ -47,9 +47,9 @@ namespace MMO.Auth
         {
             if (string.IsNullOrEmpty(CurrentAccount))
             {
-                // Matches GameConfig.LocalAccountId. Set directly, not with SetCurrentAccount, so
-                // the last account saved by an earlier login survives the restart.
-                CurrentAccount = "local";
+                // Set directly, not with SetCurrentAccount, so the last account saved by an
+                // earlier login survives the restart.
+                CurrentAccount = GameConfig.LocalAccountId;
             }
         }
 

@@ -86,14 +86,14 @@ namespace MMO.Gameplay
             PlayerData d = gm != null ? gm.Player : null;
             // This count is only for the text. The count actually exchanged is taken again in
             // GiveReward, at the moment of the exchange.
-            int wing = d != null ? d.CountIngredientInBag("对勾") : 0;
+            int ticks = d != null ? d.CountIngredientInBag("对勾") : 0;
             NpcInteraction ni = GetComponent<NpcInteraction>();
             string npcName = ni != null ? ni.npcName : name;
             Sprite portrait = ni != null ? ni.portrait : null;
             // A non-empty dialogText replaces the whole default line, including the count.
             string line = !string.IsNullOrEmpty(dialogText)
                 ? dialogText
-                : "你身上有 " + wing + " 个对勾。点击「兑换奖励」交出全部对勾兑换宝箱——攒满 8 个能开最好的箱子！"
+                : "你身上有 " + ticks + " 个对勾。点击「兑换奖励」交出全部对勾兑换宝箱——攒满 8 个能开最好的箱子！"
                   + "交出后记得点开箱子，走了可就没了。";
             dialog.Open(npcName, portrait, line, GiveReward, confirmButtonText);
         }
@@ -117,14 +117,14 @@ namespace MMO.Gameplay
 
             // This removes every item with that name in one call and returns how many were
             // removed. Zero means no chest and nothing taken.
-            int wing = d.ConsumeAllItemsByName("对勾");
-            if (wing <= 0)
+            int ticks = d.ConsumeAllItemsByName("对勾");
+            if (ticks <= 0)
             {
                 BattleRewardHUD.ShowMessage("你身上没有对勾，先去答题吧！");
                 return;
             }
             // 对勾数决定档次：0 = 箱1（最好）… 3 = 箱4
-            int tier = wing >= 8 ? 0 : wing >= 6 ? 1 : wing >= 4 ? 2 : 3;
+            int tier = ticks >= 8 ? 0 : ticks >= 6 ? 1 : ticks >= 4 ? 2 : 3;
             // treasureOffset is added in world space and ignores the NPC's rotation and scale.
             Vector3 pos = transform.position + treasureOffset;
             GameObject go = Instantiate(treasurePrefab, pos, Quaternion.identity);
@@ -134,15 +134,15 @@ namespace MMO.Gameplay
             {
                 // Examples: 9 items give tier 0 (chest 1), 7 give tier 1, 5 give tier 2, 2 give
                 // tier 3. The log below shows tier + 1.
-                box.SetTier(tier, wing);
+                box.SetTier(tier, ticks);
             }
             else
             {
                 Debug.LogError("[InstanceRewardNPC] 宝箱预制体上没挂 InstanceTreasureBox 脚本，点箱子不会有奖励", this);
             }
 
-            BattleRewardHUD.ShowMessage("交出 " + wing + " 个对勾，宝箱出现了！快点击它开奖励！");
-            Debug.Log("[InstanceRewardNPC] 收 " + wing + " 个对勾 → 放出箱" + (tier + 1));
+            BattleRewardHUD.ShowMessage("交出 " + ticks + " 个对勾，宝箱出现了！快点击它开奖励！");
+            Debug.Log("[InstanceRewardNPC] 收 " + ticks + " 个对勾 → 放出箱" + (tier + 1));
         }
 
         // 按 dialogPrefab 动态生成兑换框，挂到场景里的 Canvas 下

@@ -30,7 +30,7 @@ namespace MMO.Gameplay
                 NpcInteraction npc = GetComponent<NpcInteraction>();
                 // Task type 3 is the study task. The student is matched by npcName text, so a
                 // student without an NpcInteraction is never the target.
-                return p.taskType == 3 && npc != null && p.taskStudyStudent == npc.npcName;
+                return p.taskType == PlayerData.TASK_TYPE_STUDY && npc != null && p.taskStudyStudent == npc.npcName;
             }
         }
 

@@ -25,7 +25,7 @@ namespace MMO.Gameplay
                 NpcInteraction npc = GetComponent<NpcInteraction>();
                 // Task type 2 is the help task. The villager is matched by npcName text, so a
                 // villager without an NpcInteraction is never the target.
-                return p.taskType == 2 && npc != null && p.taskHelpVillager == npc.npcName;
+                return p.taskType == PlayerData.TASK_TYPE_HELP && npc != null && p.taskHelpVillager == npc.npcName;
             }
         }
 

@@ -146,7 +146,7 @@ namespace MMO.Gameplay
                 if (tier.equipChance <= 0f) break;          // 概率 0 = 不掉，省掉判定次数的空转
                 // Random.value is in [0, 1]. With a chance of 0.2, about one roll in five passes.
                 if (Random.value >= tier.equipChance) continue; // 这一条没中
-                var eq = EquipmentTable.Create(Random.Range(0, 8), 0);  // 随机 8 部位, 0 级
+                var eq = EquipmentTable.Create(Random.Range(0, PlayerData.EQUIP_SLOT_COUNT), 0);  // 随机 8 部位, 0 级
                 // Slot is 0..7, because the int Random.Range excludes the upper bound.
                 if (eq != null && p.AddEquipment(eq)) equipGot++; else overflow++;  // 装备没生成或背包满都记 overflow（提示里合并说明）
             }

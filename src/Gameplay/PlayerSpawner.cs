@@ -73,7 +73,7 @@ namespace MMO.Gameplay
                 // 传送落地：用传送来前那一刻记下的落点名（ReturnPoint / RewardPoint / EntryPoint…）
                 // 没记着就按 ReturnPoint
                 string pointName = string.IsNullOrEmpty(SceneTeleporter.pendingPointName)
-                    ? "ReturnPoint" : SceneTeleporter.pendingPointName;
+                    ? SceneTeleporter.DefaultReturnPointName : SceneTeleporter.pendingPointName;
                 // Cleared even when the point is missing below, so a bad point name is not retried
                 // on the next entry.
                 SceneTeleporter.pendingSceneName = null;          // 用完清掉，免得影响下一次进入

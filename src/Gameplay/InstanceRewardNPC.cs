@@ -86,7 +86,7 @@ namespace MMO.Gameplay
             PlayerData d = gm != null ? gm.Player : null;
             // This count is only for the text. The count actually exchanged is taken again in
             // GiveReward, at the moment of the exchange.
-            int ticks = d != null ? d.CountIngredientInBag("对勾") : 0;
+            int ticks = d != null ? d.CountIngredientInBag(PlayerData.TICK_ITEM_ID) : 0;
             NpcInteraction ni = GetComponent<NpcInteraction>();
             string npcName = ni != null ? ni.npcName : name;
             Sprite portrait = ni != null ? ni.portrait : null;
@@ -117,7 +117,7 @@ namespace MMO.Gameplay
 
             // This removes every item with that name in one call and returns how many were
             // removed. Zero means no chest and nothing taken.
-            int ticks = d.ConsumeAllItemsByName("对勾");
+            int ticks = d.ConsumeAllItemsByName(PlayerData.TICK_ITEM_ID);
             if (ticks <= 0)
             {
                 BattleRewardHUD.ShowMessage("你身上没有对勾，先去答题吧！");

@@ -428,7 +428,7 @@ namespace MMO.Gameplay
             // 「对勾」：攒着找文墨先生换宝箱
             if (pd != null)
             {
-                if (pd.AddItemToBackpack("对勾", "对勾", "副本答题凭证，攒着找文墨先生换宝箱", 99))
+                if (pd.AddItemToBackpack(PlayerData.TICK_ITEM_ID, "对勾", "副本答题凭证，攒着找文墨先生换宝箱", 99))
                 {
                     // 通过 → 记为已答对
                     pd.MarkInstanceQuizCleared(QuizId);

@@ -565,8 +565,7 @@ namespace MMO.Gameplay
                 if (player == null) return false;
             }
 
-            float distance = Vector2.Distance(transform.position, player.transform.position);
-            return distance <= interactDistance;
+            return Vector2.Distance(transform.position, player.transform.position) <= interactDistance;
         }
     }
 }

@@ -239,7 +239,7 @@ namespace MMO.UI
         /// </summary>
         void InitEquipSlots()
         {
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             // Equipment storage is made ready before any slot is read.
             if (pd != null) pd.EnsureEquipSlots();
 
@@ -270,7 +270,7 @@ namespace MMO.UI
         /// <summary>把 8 个装备格刷新成「该部位当前穿着」（没穿 = 隐藏图标）</summary>
         void RefreshEquipSlots()
         {
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             for (int i = 0; i < equipSlots.Length; i++)
             {
                 GameObject go = equipSlots[i];
@@ -304,7 +304,7 @@ namespace MMO.UI
         /// <summary>右键脱下：装备放回背包（背包满就不脱）</summary>
         void OnEquipSlotRightClicked(int equipType)
         {
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             if (pd == null) return;
             PlayerItem eq = pd.GetEquipped(equipType);
             if (eq == null) return;
@@ -322,7 +322,7 @@ namespace MMO.UI
         void ShowEquipSlotTooltip(int equipType)
         {
             if (tooltipPanel == null) return;
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             PlayerItem eq = pd != null ? pd.GetEquipped(equipType) : null;
             if (eq == null) return;
             ItemData data = FindShopItem(eq.itemId);
@@ -375,7 +375,7 @@ namespace MMO.UI
 
         void OnExchangeClicked(int goldAmount)
         {
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             if (pd == null) return;
             if (pd.TryExchangeGoldToSilver(goldAmount))
             {
@@ -596,7 +596,7 @@ namespace MMO.UI
             foreach (var s in slots) if (s != null) Destroy(s);
             slots.Clear();
 
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             // Bag storage is sized to 40 entries before any slot is read.
             if (pd != null) pd.EnsureBagSlots(40);
 
@@ -631,7 +631,7 @@ namespace MMO.UI
         /// <summary>刷新右上角金币/银币数字（只更新数值，标签由你自己摆；只拖数值 Text）</summary>
         public void RefreshMoney()
         {
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             if (pd == null) return;
             if (goldText != null) goldText.text = pd.gold.ToString();
             if (silverText != null) silverText.text = pd.silver.ToString();
@@ -644,7 +644,7 @@ namespace MMO.UI
 
         void RefreshBagIfChanged()
         {
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             if (pd == null) return;
             string fp = BuildBagFingerprint(pd);
             // bagFingerprint starts null, so the first check always rebuilds. Later checks rebuild
@@ -879,7 +879,7 @@ namespace MMO.UI
                 if (equipData != null && equipData.equipType >= 0)
                 {
                     if (!item.identified) { ShowHint(hintNeedQualityText); return; }
-                    PlayerData pd = PlayerData();
+                    PlayerData pd = GetPlayerData();
                     if (pd == null) return;
                     // Equipping needs the item identified and pd.level at or above requiredLevel.
                     // A level equal to the requirement passes.
@@ -905,7 +905,7 @@ namespace MMO.UI
                     string word = WordCardTable.ItemIdToWord(item.itemId);
                     if (fill.TryFillWord(word))
                     {
-                        PlayerData pd = PlayerData();
+                        PlayerData pd = GetPlayerData();
                         if (pd != null) pd.RemoveItemById(item.itemId, 1);
                         RebuildList();
                         ShowHint("「" + word + "」填对了！（这张字卡已用掉）");
@@ -999,7 +999,7 @@ namespace MMO.UI
         /// </summary>
         void RefreshQualityHighlight()
         {
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             if (slots == null) return;
             // The frame's default color is read once from the template prefab's Image. If the
             // template has no Image, white stays the default and capture is retried on each call.
@@ -1049,7 +1049,7 @@ namespace MMO.UI
         /// <summary>放到目标格：交给 PlayerData 放置/交换，成功就重建格子</summary>
         void DropTo(int targetSlot)
         {
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             if (pd == null) { CancelDrag(); return; }
             // Dropping onto the source slot counts as a cancel, so the icon is restored.
             if (targetSlot == dragFromSlot) { CancelDrag(); return; }
@@ -1130,7 +1130,7 @@ namespace MMO.UI
             PlayerItem item = GetItemAt(discardSlot);
             ItemData data = item != null ? FindShopItem(item.itemId) : null;
             string itemName = item != null ? (data != null ? data.itemName : item.itemId) : "";
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             if (pd != null) pd.ClearBagSlot(discardSlot);
             CloseDiscardConfirm();
             // The slot was cleared and will be rebuilt, so its icon alpha needs no restore;
@@ -1272,7 +1272,7 @@ namespace MMO.UI
         /// <summary>使用道具：回血 / 回蓝 / 饱腹，用掉 1 个</summary>
         void UseItem(int slotIndex)
         {
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             if (pd == null) return;
             PlayerItem item = pd.GetBagItem(slotIndex);
             if (item == null) return;
@@ -1324,7 +1324,7 @@ namespace MMO.UI
         /// <summary>质检装备：消耗背包里 1 个质检工具，生成词缀</summary>
         void TryIdentifyEquipment(int slotIndex, PlayerItem item)
         {
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             if (pd == null) return;
             int toolSlot = -1;
             for (int i = 0; i < pd.backpack.Count; i++)
@@ -1531,14 +1531,14 @@ namespace MMO.UI
 
         // ---------------------------------------------------------------- 工具
 
-        PlayerData PlayerData()
+        PlayerData GetPlayerData()
         {
             return GameManager.Instance != null ? GameManager.Instance.Player : null;
         }
 
         PlayerItem GetItemAt(int slot)
         {
-            PlayerData pd = PlayerData();
+            PlayerData pd = GetPlayerData();
             return pd != null ? pd.GetBagItem(slot) : null;
         }
 

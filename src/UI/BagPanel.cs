@@ -598,7 +598,7 @@ namespace MMO.UI
 
             PlayerData pd = GetPlayerData();
             // Bag storage is sized to 40 entries before any slot is read.
-            if (pd != null) pd.EnsureBagSlots(40);
+            if (pd != null) pd.EnsureBagSlots(PlayerData.BagSlots);
 
             // At least one slot is built even if gridCapacity is 0 or negative. The slots list
             // index equals the bag slot index, and highlight and drag code index slots by bag

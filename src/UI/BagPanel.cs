@@ -860,11 +860,11 @@ namespace MMO.UI
             }
 
             // 材料：合成面板开着就放进合成槽
-            if (item != null && CraftTable.TryParseMaterial(item.itemId, out bool matFlag, out int matTier))
+            if (item != null && CraftTable.TryParseMaterial(item.itemId, out bool isNeedle, out int matTier))
             {
                 if (MaterialMergePanel.IsOpen)
                 {
-                    MaterialMergePanel.SelectMaterial(matFlag, matTier);
+                    MaterialMergePanel.SelectMaterial(isNeedle, matTier);
                     ShowHint(hintMaterialSelectedText);
                     return;
                 }

@@ -731,18 +731,16 @@ namespace MMO.UI
             // 点击：左键拿起/放下，右键使用，双击使用
             ItemSlotClick click = s.GetComponent<ItemSlotClick>();
             if (click == null) click = s.AddComponent<ItemSlotClick>();
-            int capturedSlot = slotIndex;
             click.Setup(
-                () => OnSlotClicked(capturedSlot),
-                () => OnSlotRightClicked(capturedSlot),
-                () => OnSlotDoubleClicked(capturedSlot));
+                () => OnSlotClicked(slotIndex),
+                () => OnSlotRightClicked(slotIndex),
+                () => OnSlotDoubleClicked(slotIndex));
 
             // 悬停提示
             ItemSlotHover hover = s.GetComponent<ItemSlotHover>();
             if (hover == null) hover = s.AddComponent<ItemSlotHover>();
-            int hoverSlot = slotIndex;
             hover.Setup(
-                () => ShowSlotTooltip(hoverSlot),
+                () => ShowSlotTooltip(slotIndex),
                 HideSlotTooltip);
         }
 

@@ -92,9 +92,8 @@ namespace MMO.UI
                 bool wasReplace = pd.HasCookTask();
                 if (!pd.ClaimCookTask())
                 {
-                    // The 20 is message text only; it is not passed to ClaimCookTask.
                     BattleRewardHUD.ShowMessage(string.Format("今天的任务已经做满啦（{0}/{1}），明天再来吧。",
-                        pd.cookTodayCount, 20));
+                        pd.cookTodayCount, PlayerData.COOK_DAILY_LIMIT));
                 }
                 else if (pd.HasCookSeasoningTask())
                 {

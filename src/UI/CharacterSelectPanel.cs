@@ -86,7 +86,7 @@ namespace MMO.UI
         {
             // Only the first six slots are wired and filled. Any beyond six are hidden by
             // HideExtraSlots.
-            for (int i = 0; i < slots.Length && i < 6; i++)
+            for (int i = 0; i < slots.Length && i < AccountData.MaxSlots; i++)
             {
                 if (slots[i] == null) continue;
                 int index = i; // 闭包要用，必须先存一份
@@ -100,7 +100,7 @@ namespace MMO.UI
         private void HideExtraSlots()
         {
             if (slots == null) return;
-            for (int i = 6; i < slots.Length; i++)
+            for (int i = AccountData.MaxSlots; i < slots.Length; i++)
             {
                 if (slots[i] != null)
                     slots[i].gameObject.SetActive(false);
@@ -109,7 +109,7 @@ namespace MMO.UI
 
         private void RefreshSlots()
         {
-            for (int i = 0; i < slots.Length && i < 6; i++)
+            for (int i = 0; i < slots.Length && i < AccountData.MaxSlots; i++)
             {
                 if (slots[i] == null) continue;
                 PlayerData data = account.GetCharacter(i);

@@ -87,7 +87,7 @@ namespace MMO.UI
 
             if (account.IsFull)
             {
-                Debug.Log($"[创建角色] 当前账号已满 {6} 个角色，自动返回角色选择");
+                Debug.Log($"[创建角色] 当前账号已满 {AccountData.MaxSlots} 个角色，自动返回角色选择");
                 SceneManager.LoadScene(backSceneName);
                 return;
             }
@@ -246,7 +246,7 @@ namespace MMO.UI
             int slot = account.FindFirstEmptySlot();
             if (slot < 0)
             {
-                ShowTip($"当前账号已满 {6} 个角色");
+                ShowTip($"当前账号已满 {AccountData.MaxSlots} 个角色");
                 isCreating = false;
                 return;
             }

@@ -297,7 +297,7 @@ namespace MMO.UI
             };
             // Stats are initialised from the level first, then the bag is padded to 40 slots.
             player.InitByLevel();
-            player.EnsureBagSlots(40);
+            player.EnsureBagSlots(PlayerData.BagSlots);
             return player;
         }
 

@@ -93,7 +93,7 @@ namespace MMO.UI
             if (cursorImage.sprite == null)
                 cursorImage.sprite = normalSprite;
             if (normalSprite == null)
-                Debug.LogWarning("[CustomCursor] 没拖 defaultSprite（默认光标图），光标会看不见", this);
+                Debug.LogWarning("[CustomCursor] 没拖 normalSprite（默认光标图），光标会看不见", this);
 
             // 隐藏系统鼠标：只有本脚本在场景里才会真正隐藏（不在就一直显示白箭头）
             HideSystemCursor();

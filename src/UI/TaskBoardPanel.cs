@@ -118,7 +118,7 @@ namespace MMO.UI
             // Both outcomes refresh the button, so it always ends up matching the saved flag.
             if (pd.ClaimNewVillagerReward())
             {
-                ShowHint($"欢迎来到村子！获得 {10} 银币和 0 级武器【{EquipmentTable.NameOf(0, 0)}】！");
+                ShowHint($"欢迎来到村子！获得 {PlayerData.NEW_VILLAGER_REWARD_SILVER} 银币和 0 级武器【{EquipmentTable.NameOf(0, 0)}】！");
                 RefreshNewVillagerButton();
             }
             else
@@ -144,14 +144,14 @@ namespace MMO.UI
 
             // At 20 claims nothing else happens: the current task is kept and the panel stays
             // open.
-            if (pd.todayTaskCount >= 20)
+            if (pd.todayTaskCount >= PlayerData.DAILY_TASK_LIMIT)
             {
-                ShowHint($"今日任务已全部完成（{20} 个），无法领取，明天再来吧！");
+                ShowHint($"今日任务已全部完成（{PlayerData.DAILY_TASK_LIMIT} 个），无法领取，明天再来吧！");
                 return;
             }
 
             // 已有进行中的任务则放弃旧任务再领新的
-            if (pd.taskType != 0)
+            if (pd.taskType != PlayerData.TASK_TYPE_NONE)
             {
                 // Nothing is done to a running task here apart from the log. The claim below is
                 // made regardless.
@@ -164,24 +164,24 @@ namespace MMO.UI
             bool hasVillagers = villagerNames.Count > 0;
             bool hasStudents = studentNames.Count > 0;
 
-            // weight3 feeds the help pick (2) and weight2 the study pick (3). A zero weight can
+            // helpWeight feeds the help pick and studyWeight the study pick. A zero weight can
             // never win, because roll < 0 is never true. With villagers and students both present,
             // a roll below 0.1 is help (10%), 0.1 to 0.6 is study (50%), and the rest is guard
             // (40%). With neither present, guard is always picked.
-            float weight3 = hasVillagers ? 0.1f : 0f;
-            float weight2 = hasStudents ? 0.5f : 0f;
+            float helpWeight = hasVillagers ? 0.1f : 0f;
+            float studyWeight = hasStudents ? 0.5f : 0f;
 
             int pick; // 1 = 护村, 2 = 互助, 3 = 学习
             float roll = UnityEngine.Random.value;
-            if (roll < weight3) pick = 2;
-            else if (roll < weight3 + weight2) pick = 3;
-            else pick = 1;
+            if (roll < helpWeight) pick = PlayerData.TASK_TYPE_HELP;
+            else if (roll < helpWeight + studyWeight) pick = PlayerData.TASK_TYPE_STUDY;
+            else pick = PlayerData.TASK_TYPE_GUARD;
 
             bool claimed;
             switch (pick)
             {
-                case 2: claimed = pd.ClaimHelpTask(villagerNames); break;
-                case 3: claimed = pd.ClaimStudyTask(studentNames); break;
+                case PlayerData.TASK_TYPE_HELP: claimed = pd.ClaimHelpTask(villagerNames); break;
+                case PlayerData.TASK_TYPE_STUDY: claimed = pd.ClaimStudyTask(studentNames); break;
                 default:
                     // The monster list is passed even when it is empty.
                     claimed = pd.ClaimGuardTask(CollectMonsterNames());
@@ -204,13 +204,13 @@ namespace MMO.UI
             string msg;
             switch (pick)
             {
-                case 1:
+                case PlayerData.TASK_TYPE_GUARD:
                     {
                         string mName = string.IsNullOrEmpty(pd.taskMonsterName) ? "怪物" : pd.taskMonsterName;
                         msg = $"已接受护村任务：击退{mName}（0 / {pd.taskKillTarget}）！";
                         break;
                     }
-                case 2:
+                case PlayerData.TASK_TYPE_HELP:
                     msg = $"已接受互助任务：帮{pd.taskHelpVillager}买 {pd.taskHelpItemCount} 个{pd.taskHelpItemName}！";
                     break;
                 default:

@@ -169,7 +169,7 @@ namespace MMO.UI
 
             PlayerData pd = GameManager.Instance != null ? GameManager.Instance.Player : null;
             // 3 = 辅导学习任务
-            bool taskActive = pd != null && pd.taskType == 3;
+            bool taskActive = pd != null && pd.taskType == PlayerData.TASK_TYPE_STUDY;
 
             if (taskActive)
             {

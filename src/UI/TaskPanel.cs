@@ -121,7 +121,7 @@ namespace MMO.UI
         private void Refresh()
         {
             PlayerData pd = GameManager.Instance != null ? GameManager.Instance.Player : null;
-            bool hasVillage = pd != null && pd.taskType != 0; // 0=空 1=护村 2=互助 3=学习
+            bool hasVillage = pd != null && pd.taskType != PlayerData.TASK_TYPE_NONE; // 0=空 1=护村 2=互助 3=学习
             // The cook button goes first only when a cook task runs and no village task does. In
             // every other case the village button is moved first.
             bool hasCook = pd != null && pd.HasCookTask();
@@ -161,18 +161,18 @@ namespace MMO.UI
         private string BuildVillageText(PlayerData pd)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            if (pd.taskType == 1)
+            if (pd.taskType == PlayerData.TASK_TYPE_GUARD)
             {
                 string mName = string.IsNullOrEmpty(pd.taskMonsterName) ? "怪物" : pd.taskMonsterName;
                 sb.AppendLine("【护村】近期有" + mName + "袭击村民，帮忙去击退一下 " +
                               string.Format("{0} / {1}", pd.taskKillCount, pd.taskKillTarget));
             }
-            else if (pd.taskType == 2)
+            else if (pd.taskType == PlayerData.TASK_TYPE_HELP)
             {
                 sb.AppendLine(string.Format("【互帮互助】帮{0}买 {1} 个{2}",
                     pd.taskHelpVillager, pd.taskHelpItemCount, pd.taskHelpItemName));
             }
-            else if (pd.taskType == 3)
+            else if (pd.taskType == PlayerData.TASK_TYPE_STUDY)
             {
                 sb.AppendLine("【辅导学习】去辅导" + pd.taskStudyStudent + "功课");
             }
@@ -181,7 +181,7 @@ namespace MMO.UI
                 sb.AppendLine("当前没有进行中的任务");
             }
 
-            if (pd.taskType != 0)
+            if (pd.taskType != PlayerData.TASK_TYPE_NONE)
             {
                 // Claims are grouped in rounds of ten. A count of 1 to 10 is round 1, showing 1/10
                 // to 10/10. Count 11 is round 2, 1/10, and count 20 is round 2, 10/10. Integer
@@ -192,7 +192,7 @@ namespace MMO.UI
                 sb.AppendLine(string.Format("本轮进度 {0}/10（今日 {1}/{2} 轮）", inRound, round, 2));
             }
             sb.AppendLine();
-            sb.Append(string.Format("今日已领 {0} / 上限 {1}", pd.todayTaskCount, 20));
+            sb.Append(string.Format("今日已领 {0} / 上限 {1}", pd.todayTaskCount, PlayerData.DAILY_TASK_LIMIT));
             return sb.ToString();
         }
 
@@ -236,7 +236,7 @@ namespace MMO.UI
                 sb.AppendLine(string.Format("本轮进度 {0}/10（今日 {1}/2 轮）", inRound, round));
             }
             sb.AppendLine();
-            sb.Append(string.Format("今日已领 {0} / 上限 {1}", pd.cookTodayCount, 20));
+            sb.Append(string.Format("今日已领 {0} / 上限 {1}", pd.cookTodayCount, PlayerData.COOK_DAILY_LIMIT));
             return sb.ToString();
         }
 

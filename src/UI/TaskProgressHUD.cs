@@ -84,7 +84,7 @@ namespace MMO.UI
             pd.EnsureDailyTaskReset();
             pd.EnsureCookDailyReset();
 
-            bool hasVillage = pd.taskType != 0;
+            bool hasVillage = pd.taskType != PlayerData.TASK_TYPE_NONE;
             bool hasCook = pd.HasCookTask();
 
             // 厨师任务是最近领的，或者没有村长任务，就先显示厨师任务
@@ -114,16 +114,16 @@ namespace MMO.UI
                 int round = (pd.todayTaskCount - 1) / 10 + 1;
                 int inRound = (pd.todayTaskCount - 1) % 10 + 1;
                 string roundInfo = string.Format("（今日 {0}/{1} 轮 · 本轮第 {2}/10 件）", round, 2, inRound);
-                if (pd.taskType == 1)
+                if (pd.taskType == PlayerData.TASK_TYPE_GUARD)
                 {
                     string mName = string.IsNullOrEmpty(pd.taskMonsterName) ? "怪物" : pd.taskMonsterName;
                     showText = string.Format("【护村】近期有{0}袭击村民，帮忙去驱赶一下 {1} / {2}{3}",
                         mName, pd.taskKillCount, pd.taskKillTarget, roundInfo);
                 }
-                else if (pd.taskType == 2)
+                else if (pd.taskType == PlayerData.TASK_TYPE_HELP)
                     showText = string.Format("【互帮互助】帮{0}买 {1} 个{2}{3}",
                         pd.taskHelpVillager, pd.taskHelpItemCount, pd.taskHelpItemName, roundInfo);
-                else if (pd.taskType == 3)
+                else if (pd.taskType == PlayerData.TASK_TYPE_STUDY)
                     showText = "【辅导学习】去辅导" + pd.taskStudyStudent + "功课" + roundInfo;
             }
 

@@ -9,12 +9,6 @@ namespace MMO.UI
     /// </summary>
     public class VillagerDialogPanel : MonoBehaviour
     {
-        /// <summary>
-        /// Task type of the help-a-villager task. Both the dialog text and the give handler compare
-        /// against it.
-        /// </summary>
-        private const int TimeHelpTaskType = 2;
-
         private Image portraitImage;
         private TMPro.TextMeshProUGUI npcNameText;
         private TMPro.TextMeshProUGUI dialogText;
@@ -121,7 +115,7 @@ namespace MMO.UI
         {
             PlayerData data = GameManager.Instance != null ? GameManager.Instance.Player : null;
             // The task belongs to one villager, matched by exact name.
-            if (data != null && data.taskType == TimeHelpTaskType && data.taskHelpVillager == villagerName)
+            if (data != null && data.taskType == PlayerData.TASK_TYPE_HELP && data.taskHelpVillager == villagerName)
             {
                 int owned = data.CountHelpItemInBag();
                 if (owned >= data.taskHelpItemCount)
@@ -143,7 +137,7 @@ namespace MMO.UI
             if (data == null) return;
 
             // 没接「帮助这个村民」任务（或不是他的任务）→ 不收，也不算完成
-            if (data.taskType != TimeHelpTaskType || data.taskHelpVillager != villagerName)
+            if (data.taskType != PlayerData.TASK_TYPE_HELP || data.taskHelpVillager != villagerName)
             {
                 // Another villager's task, or no help task, closes the dialog without taking
                 // anything.
@@ -168,9 +162,9 @@ namespace MMO.UI
             // stays open.
             if (!data.DeliverHelpItem()) return;
 
-            (int gain, int exp) = data.CompleteTask();
+            (int silver, int exp) = data.CompleteTask();
             BattleRewardHUD.ShowMessage($"互帮互助完成！帮{villagerName}买 {needCount} 个{itemName}，" +
-                                        $"任务奖励：银币 +{gain}，经验 +{exp}");
+                                        $"任务奖励：银币 +{silver}，经验 +{exp}");
             Close();
         }
     }

@@ -221,7 +221,7 @@ namespace MMO.UI
             int forced = ResolveChosenSkillType();
             // 2 opens the magic list and 1 the physical list. A character with a chosen type never
             // sees the category page.
-            if (forced != 0) ShowSkillList(forced == 2);
+            if (forced != PlayerData.SkillTypeNone) ShowSkillList(forced == PlayerData.SkillTypeMagic);
             else             ShowCategoryPage();
         }
 
@@ -251,14 +251,14 @@ namespace MMO.UI
             if (panelRoot == null) return;
 
             // Type codes: 1 is physical, 2 is magic, 0 is undecided.
-            int picked = isMagic ? 2 : 1;   // 点的这类的 skillType（1=物理 2=法术）
+            int picked = isMagic ? PlayerData.SkillTypeMagic : PlayerData.SkillTypePhysical;   // 点的这类的 skillType（1=物理 2=法术）
             int chosen = ResolveChosenSkillType();
             // The other category is refused. The category page is shown again without changing the
             // title, and the lock hint is displayed.
-            if (chosen != 0 && chosen != picked)
+            if (chosen != PlayerData.SkillTypeNone && chosen != picked)
             {
                 // 角色已经选定了另一类 → 不让切（页面回到分类页）
-                ShowHint(string.Format(typeLockedText, chosen == 2 ? magicTitle : physicalTitle));
+                ShowHint(string.Format(typeLockedText, chosen == PlayerData.SkillTypeMagic ? magicTitle : physicalTitle));
                 if (categoryPage != null) categoryPage.SetActive(true);
                 if (skillPage != null) skillPage.SetActive(false);
                 HideRowPages();
@@ -266,7 +266,7 @@ namespace MMO.UI
             }
 
             // 第一次点某类（角色还没选定类型）→ 永久定成这类
-            if (chosen == 0)
+            if (chosen == PlayerData.SkillTypeNone)
             {
                 PlayerData pdChosen = CurrentPlayer();
                 // Only a successful set is saved and announced. If there is no player, the page
@@ -297,10 +297,10 @@ namespace MMO.UI
         private int ResolveChosenSkillType()
         {
             PlayerData pd = CurrentPlayer();
-            if (pd == null) return 0;
+            if (pd == null) return PlayerData.SkillTypeNone;
 
             int t = pd.GetChosenSkillType();
-            if (t == 1 || t == 2) return t;
+            if (t == PlayerData.SkillTypePhysical || t == PlayerData.SkillTypeMagic) return t;
 
             // 老档兼容：找第一个已学的技能，按它的类型定
             List<SkillData> list = GetSkillList();
@@ -308,16 +308,16 @@ namespace MMO.UI
             {
                 SkillData s = list[k];
                 if (s == null || !pd.HasLearnedSkill(s.skillId)) continue;
-                int st = s.isMagic ? 2 : 1;
+                int st = s.isMagic ? PlayerData.SkillTypeMagic : PlayerData.SkillTypePhysical;
                 // This write and save can happen inside any caller (Open, ShowSkillList, a slot
                 // click). The type comes from the first learned skill in table order.
                 pd.SetChosenSkillType(st);
                 SaveNow();
-                Debug.Log("[SkillPanel] 从已学技能反推角色类型 → " + (st == 2 ? "法术" : "物理"));
+                Debug.Log("[SkillPanel] 从已学技能反推角色类型 → " + (st == PlayerData.SkillTypeMagic ? "法术" : "物理"));
                 return st;
             }
 
-            return 0;
+            return PlayerData.SkillTypeNone;
         }
 
         /// <summary>只显示一类的技能行容器（物理 / 法术），占同一个面板位置</summary>
@@ -579,12 +579,12 @@ namespace MMO.UI
                 return;
             }
 
-            int pickedType = skill.isMagic ? 2 : 1;   // 技能的类型（1=物理 2=法术）
+            int pickedType = skill.isMagic ? PlayerData.SkillTypeMagic : PlayerData.SkillTypePhysical;   // 技能的类型（1=物理 2=法术）
             int chosen = ResolveChosenSkillType();
-            if (chosen != 0 && chosen != pickedType)
+            if (chosen != PlayerData.SkillTypeNone && chosen != pickedType)
             {
                 // 防呆：角色已经选了另一类
-                ShowHint(string.Format(typeLockedText, chosen == 2 ? magicTitle : physicalTitle));
+                ShowHint(string.Format(typeLockedText, chosen == PlayerData.SkillTypeMagic ? magicTitle : physicalTitle));
                 return;
             }
 

@@ -497,20 +497,17 @@ namespace MMO.UI
                 if (level <= 0)
                 {
                     if (label != null) label.text = learnLabel;
-                    SkillData captured = skill;
-                    btn.onClick.AddListener(() => OnSlotButtonClicked(captured));
+                    btn.onClick.AddListener(() => OnSlotButtonClicked(skill));
                 }
                 else if (maxed)
                 {
                     if (label != null) label.text = maxLevelLabel;
-                    SkillData captured = skill;
-                    btn.onClick.AddListener(() => OnSlotButtonClicked(captured));
+                    btn.onClick.AddListener(() => OnSlotButtonClicked(skill));
                 }
                 else
                 {
                     if (label != null) label.text = upgradeLabel;
-                    SkillData captured = skill;
-                    btn.onClick.AddListener(() => OnSlotButtonClicked(captured));
+                    btn.onClick.AddListener(() => OnSlotButtonClicked(skill));
                 }
 
                 // 已到上限：按钮显示为灰色
@@ -529,8 +526,7 @@ namespace MMO.UI
             int maxLv = maxLevel;
             if (pd != null)
             {
-                int roleCap = pd.MaxSkillLevel;
-                maxLv = Mathf.Min(maxLv, roleCap);
+                maxLv = Mathf.Min(maxLv, pd.MaxSkillLevel);
             }
             // The result is floored at 1 so a first level can always be learned. With maxLevel 10
             // and a role cap of 3 the result is 3; with a role cap of 0 it is 1.

@@ -252,13 +252,12 @@ namespace MMO.UI
             var btn = go.GetComponent<Button>();
             if (btn != null)
             {
-                var captured = item;
                 // The lambda reads slot.soldOut at click time, so refreshes after a purchase
                 // apply. Sold-out slots only show the hint and never become selected.
                 btn.onClick.AddListener(() =>
                 {
                     if (slot.soldOut) { ShowHint(soldOutText); return; }
-                    SelectSlot(captured);
+                    SelectSlot(item);
                 });
             }
 
@@ -267,8 +266,7 @@ namespace MMO.UI
             // Reuse an ItemSlotHover that already exists on the template instead of adding a
             // second one.
             if (hover == null) hover = go.AddComponent<ItemSlotHover>();
-            ItemData hoverItem = item;
-            hover.Setup(() => ShowItemTooltip(hoverItem), HideItemTooltip);
+            hover.Setup(() => ShowItemTooltip(item), HideItemTooltip);
             slots.Add(slot);
         }
 

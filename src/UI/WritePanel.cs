@@ -8,7 +8,7 @@ using UnityEngine.UI;
 namespace MMO.UI
 {
     /// <summary>
-    /// 练习本写字面板（玩家自己写，写出字再认）—— 练习本陆续做的流程①。
+    /// 练习本写字面板（玩家自己写，写出字再认）。
     ///
     /// 口味（项目负责人定）：
     /// - 字是「认出来的」，哪个字近就给哪个，可能认错。不求 100%，靠「写好容易认」引导。
@@ -258,7 +258,7 @@ namespace MMO.UI
             var data = GameManager.Instance != null ? GameManager.Instance.Player : null;
             if (data == null) return;
 
-            if (!data.RemoveItemById("文房四宝", 1))
+            if (!data.RemoveItemById(WriteMaterialTable.ID, 1))
             {
                 SetHint(hintNoMaterial);
                 ClearCandidates();
@@ -266,11 +266,11 @@ namespace MMO.UI
             }
 
             string itemId = WordCardTable.WordToItemId(word);
-            if (!data.AddItemToBackpack(itemId, word, "", 99))
+            if (!data.AddItemToBackpack(itemId, word, "", WordCardTable.MAX_STACK))
             {
                 // 拿不到字卡 → 文房四宝退回去，别让玩家写了半天白扣。
-                data.AddItemToBackpack("文房四宝",
-                    "文房四宝", WriteMaterialTable.Description, 99);
+                data.AddItemToBackpack(WriteMaterialTable.ID,
+                    WriteMaterialTable.NAME, WriteMaterialTable.Description, WriteMaterialTable.MAX_STACK);
                 SetHint(hintBagFull);
                 ClearCandidates();
                 return;

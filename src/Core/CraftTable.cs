@@ -49,7 +49,7 @@ namespace MMO.Core
         }
 
         /// <summary>装备等级 → 制作要的材料品质档：1 普通 / 2 精制 / 3 精加工</summary>
-        public static int LevelOfTier(int level)
+        public static int TierOfLevel(int level)
         {
             if (level <= 10) return 1;
             if (level <= 30) return 2;
@@ -115,7 +115,7 @@ namespace MMO.Core
         /// <summary>放了图纸后「需要」一栏，如「需要：图纸×1 + 精制针×1 + 精制布×1」</summary>
         public static string NeedTextOf(int level)
         {
-            int tier = LevelOfTier(level);
+            int tier = TierOfLevel(level);
             return "需要：图纸×1 + " + MaterialNameOf(true, tier) + "×1 + " + MaterialNameOf(false, tier) + "×1";
         }
     }

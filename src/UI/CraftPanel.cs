@@ -342,7 +342,7 @@ namespace MMO.UI
                 ShowHint(blueprintInvalidText);
                 return;
             }
-            int tier = CraftTable.LevelOfTier(level);   // 1 普通 / 2 精制 / 3 精加工
+            int tier = CraftTable.TierOfLevel(level);   // 1 普通 / 2 精制 / 3 精加工
             string needleId = CraftTable.NeedleIdOf(tier);
             string clothId = CraftTable.ClothIdOf(tier);
             string needleName = CraftTable.MaterialNameOf(true, tier);

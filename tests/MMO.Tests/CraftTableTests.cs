@@ -46,7 +46,7 @@ namespace MMO.Tests
             int[] tiers = { 1, 1, 2, 2, 3, 3 };
             for (int i = 0; i < levels.Length; i++)
             {
-                int tier = CraftTable.LevelOfTier(levels[i]);
+                int tier = CraftTable.TierOfLevel(levels[i]);
                 Assert.Equal(tiers[i], tier);
                 // The ids a craft consumes are the ones merging produces.
                 Assert.Equal(CraftTable.MaterialIdOf(true, tier), CraftTable.NeedleIdOf(tier));

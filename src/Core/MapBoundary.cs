@@ -30,8 +30,8 @@ namespace MMO.Core
         private void OnDrawGizmosSelected()
         {
             Gizmos.color = Color.green;
-            Vector3 center = (Vector2)((minBound + maxBound) / 2f);
-            Vector3 size = (Vector2)(maxBound - minBound);
+            Vector3 center = (minBound + maxBound) / 2f;
+            Vector3 size = maxBound - minBound;
             Gizmos.DrawWireCube(center, size);
         }
     }

@@ -1506,8 +1506,7 @@ namespace MMO.Core
             // else returns to its default, including coins, bag, tasks, skills, the return point
             // and newVillagerRewardClaimed. Consts and static readonly tables are not instance
             // fields, so they are untouched.
-            Type t = typeof(PlayerData);
-            foreach (var field in t.GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+            foreach (var field in typeof(PlayerData).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
             {
                 field.SetValue(this, field.GetValue(newPlayer));
             }

@@ -50,7 +50,6 @@ namespace MMO.Core
                 return;
             registered = true;
 
-            string shelf = SHELF_ID;
             List<ItemData> items = new List<ItemData>();
 
             // 文房四宝是掉落/交换物，不进商店（price = 0）
@@ -66,7 +65,7 @@ namespace MMO.Core
             });
 
             // The shelf gets just this one item, still without an icon.
-            ItemData.SetShelf(shelf, items);
+            ItemData.SetShelf(SHELF_ID, items);
         }
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]

@@ -224,7 +224,7 @@ namespace MMO.Core
                 data.EnsureSlots();
                 // Only versions below 1 are migrated, and the file is rewritten only if the
                 // version actually went up.
-                if (data.saveVersion < 1)
+                if (data.saveVersion < AccountData.CurrentVersion)
                 {
                     int oldVer = data.saveVersion;
                     MigrateAccount(data);
@@ -259,7 +259,7 @@ namespace MMO.Core
             if (account == null) return;
             // From 0 this takes one step to 1. Negative versions stop at the warning unchanged, so
             // the caller does not re-save them.
-            while (account.saveVersion < 1)
+            while (account.saveVersion < AccountData.CurrentVersion)
             {
                 // v0 → v1 没有结构需要补，直接升版本；其他起点缺少迁移步骤，跳过
                 if (account.saveVersion != 0)

@@ -125,11 +125,11 @@ namespace MMO.Core
                 Vector2 dir = toTarget.normalized;
                 // 【核心】沿障碍滑动：
                 // CircleCastAll 向前扫，找第一个【非自身、非 Trigger】碰撞体，沿它的切线方向滑行
-                Vector2 step2 = dir;
+                Vector2 moveDir = dir;
                 // The probe sweeps a 0.25-radius circle 0.6 units ahead. The first hit in the
                 // array that is neither this body nor a trigger decides the slide.
-                RaycastHit2D[] lh = Physics2D.CircleCastAll(pos, 0.25f, dir, 0.6f);
-                foreach (var hit in lh)
+                RaycastHit2D[] hits = Physics2D.CircleCastAll(pos, 0.25f, dir, 0.6f);
+                foreach (var hit in hits)
                 {
                     if (hit.rigidbody == rb) continue;   // 跳过自己
                     if (hit.collider.isTrigger) continue;           // Trigger 不是墙
@@ -140,13 +140,13 @@ namespace MMO.Core
                     if (proj.sqrMagnitude < 1e-3f) continue;
                     // The slide keeps heading toward the target, never away from it.
                     if (Vector2.Dot(proj, toTarget) < 0) proj = -proj;
-                    step2 = proj.normalized;
+                    moveDir = proj.normalized;
                     break;
                 }
                 // Speed stays moveSpeed while sliding; only the direction changes. The velocity
                 // persists between physics steps until arrival or StopPhysics. Facing below uses
                 // dir toward the target, not the slide direction.
-                rb.velocity = step2 * moveSpeed;
+                rb.velocity = moveDir * moveSpeed;
 
                 // 朝向用量化 8 方向
                 if (Mathf.Abs(dir.x) > 0.01f || Mathf.Abs(dir.y) > 0.01f)

@@ -143,7 +143,7 @@ namespace MMO.Core
                 int tplCount = filmCounts[pair.Key];
 
                 int inter = 0;   // 玩家写在模板笔画里的点数（看出界）
-                int outer = 0;   // 模板笔画被玩家写到的点数（看漏写）
+                int reached = 0;   // 模板笔画被玩家写到的点数（看漏写）
                 for (int i = 0; i < tpl.Length; i++)
                 {
                     // Player ink is tested against the fattened template, and template ink against
@@ -152,7 +152,7 @@ namespace MMO.Core
                     if (raw[i] && fat[i])
                         inter++;
                     if (tpl[i] && own[i])
-                        outer++;
+                        reached++;
                 }
 
                 // 覆盖率：玩家的笔画有多少落在了模板里（写多了会压这个值）。
@@ -160,7 +160,7 @@ namespace MMO.Core
                 // 只看其中一个走向会错：只看覆盖率，漏写不扣分；
                 // 只看完整度，多写不扣分。所以乘起来。
                 float coverage = (float)inter / inkPixels;
-                float completeness = (float)outer / tplCount;
+                float completeness = (float)reached / tplCount;
                 // Example: 150 of 200 ink pixels inside the template gives coverage 0.75, and
                 // reaching 240 of 300 template pixels gives completeness 0.8. The score is 0.6,
                 // above MIN_SCORE 0.2.

@@ -1035,7 +1035,7 @@ namespace MMO.Battle
                 bool crit = attacker.critChance > 0f && UnityEngine.Random.value <= attacker.critChance;
                 // The critChance > 0 guard above matters because Random.value can return exactly
                 // 0, which would otherwise crit at zero chance. A crit doubles the raw damage.
-                float critMult = crit ? 2f : 1f;
+                float critMult = crit ? BattleEntity.CRIT_MULTIPLIER : 1f;
                 // 普通攻击 / 物理技能 用 attack + 物理倍率，魔法技能 用 magicAttack + 魔法倍率
                 float dmgMult = isMagic ? attacker.GetMagicDamageMultiplier() : attacker.GetPhysDamageMultiplier();
                 // With attack 50, powerMultiplier 1.2, damage multiplier 1.1 and a crit, raw is 50
@@ -1283,7 +1283,7 @@ namespace MMO.Battle
                 if (!target.IsAlive) yield break;
 
                 bool crit = caster.critChance > 0f && UnityEngine.Random.value <= caster.critChance;
-                float critMult = crit ? 2f : 1f;
+                float critMult = crit ? BattleEntity.CRIT_MULTIPLIER : 1f;
                 float dmgMult = caster.GetMagicDamageMultiplier();   // AOE 是魔法 → 只吃魔法倍率
                 int raw = Mathf.RoundToInt(caster.magicAttack * skill.powerMultiplier * dmgMult * critMult);
                 int actual = target.TakeDamage(raw, isMagic: true);

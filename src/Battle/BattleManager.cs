@@ -1143,8 +1143,7 @@ namespace MMO.Battle
             {
                 var clone = clones[i];
                 var t = targets[i];
-                SkillData s = skill;
-                StartCoroutine(CloneStrike(clone, t, s, () => pending--));
+                StartCoroutine(CloneStrike(clone, t, skill, () => pending--));
             }
 
             // 本体施法 + 等分身打完
@@ -1262,8 +1261,7 @@ namespace MMO.Battle
             for (int i = 0; i < targets.Count; i++)
             {
                 var t = targets[i];
-                SkillData s = skill;
-                StartCoroutine(AoeHit(unit, t, s, () => pending--));
+                StartCoroutine(AoeHit(unit, t, skill, () => pending--));
             }
 
             yield return new WaitUntil(() => pending <= 0);

@@ -295,8 +295,7 @@ namespace MMO.Battle
                     SkillLabel(skill) + (usable ? "" : "（" + reason + "）"), skillButtons);
                 Image img = b.GetComponent<Image>();
                 if (!usable && img != null) img.color = disabledSkillColor;
-                SkillData s = skill;
-                b.onClick.AddListener(() => OnSkillClicked(s));
+                b.onClick.AddListener(() => OnSkillClicked(skill));
             }
         }
 

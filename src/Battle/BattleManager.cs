@@ -457,9 +457,9 @@ namespace MMO.Battle
                     SkillData skill = cmd.skill;
                     if (skill == null)
                     {
-                        var t0 = PickRandomAliveEnemy();
-                        if (t0 != null)
-                            yield return StartCoroutine(PerformAttack(unit, t0, playerNormalSkillName, 1f, isEnemy: false));
+                        var target = PickRandomAliveEnemy();
+                        if (target != null)
+                            yield return StartCoroutine(PerformAttack(unit, target, playerNormalSkillName, 1f, isEnemy: false));
                         break;
                     }
                     // Buff skills skip the required-buff check at resolution; only attack skills
@@ -484,10 +484,10 @@ namespace MMO.Battle
                     }
                     else
                     {
-                        BattleEntity t2 = (cmd.target != null && cmd.target.IsAlive) ? cmd.target : PickRandomAliveEnemy();
-                        if (t2 == null) yield break;
-                        if (t2 != cmd.target)
-                            Log($"{unit.displayName} 原定目标已倒下，改为对 {t2.displayName} 使用【{skill.skillName}】！");
+                        BattleEntity target = (cmd.target != null && cmd.target.IsAlive) ? cmd.target : PickRandomAliveEnemy();
+                        if (target == null) yield break;
+                        if (target != cmd.target)
+                            Log($"{unit.displayName} 原定目标已倒下，改为对 {target.displayName} 使用【{skill.skillName}】！");
                         // 需要前置状态的技能：出手时身上已没有该状态 → 施展失败
                         if (!HasRequiredBuff(unit, skill))
                         {
@@ -514,14 +514,14 @@ namespace MMO.Battle
                         }
                         if (skill.isGroupAttack)
                             yield return StartCoroutine(skill.isMagic
-                                ? PerformMagicAoeAttack(unit, t2, skill)
-                                : PerformGroupAttack(unit, t2, skill));
+                                ? PerformMagicAoeAttack(unit, target, skill)
+                                : PerformGroupAttack(unit, target, skill));
                         else
                         {
                             int hits = skill.GetActualHitCount();
                             if (skill.useRandomHitCount)
                                 Log($"{skill.skillName} 本次连打 {hits} 次！");
-                            yield return StartCoroutine(PerformAttack(unit, t2, skill.skillName,
+                            yield return StartCoroutine(PerformAttack(unit, target, skill.skillName,
                                 skill.powerMultiplier, isEnemy: false, isMagic: skill.isMagic, hitCount: hits,
                                 vanishAfterHit: false, silentLog: false, skill: skill));
                         }

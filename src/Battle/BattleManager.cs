@@ -34,7 +34,7 @@ namespace MMO.Battle
         /// <summary>战斗结束原因：玩家胜利 / 战败 / 成功逃跑，由外部决定后续处理。</summary>
         public Action<BattleEndReason> OnBattleEnd { get; set; }
         /// <summary>进入/退出"选中目标"状态（道具 / 技能）。</summary>
-        public event Action<bool> OnItemSelectionChanged;
+        public event Action<bool> OnTargetSelectionChanged;
 
         // ---- 战斗配置参数 ----
         [Header("回合配置")]
@@ -678,7 +678,7 @@ namespace MMO.Battle
             CancelTargetSelection();
             selectedItemSlot = bagSlot;
             selectingItemTarget = true;
-            OnItemSelectionChanged?.Invoke(true);   // UI 标出可选目标
+            OnTargetSelectionChanged?.Invoke(true);   // UI 标出可选目标
             Log("已选择【" + data.itemName + "】，请点击我方目标（右键取消）。");
             return true;
         }
@@ -705,13 +705,13 @@ namespace MMO.Battle
         /// <summary>取消任何"选中目标"状态（道具 / 技能），同时清空选中的格子和技能。</summary>
         public void CancelTargetSelection()
         {
-            // The early return keeps OnItemSelectionChanged(false) from firing when nothing was
+            // The early return keeps OnTargetSelectionChanged(false) from firing when nothing was
             // selected.
             if (!selectingItemTarget && selectedSkill == null) return;
             selectingItemTarget = false;
             selectedItemSlot = -1;
             selectedSkill = null;
-            OnItemSelectionChanged?.Invoke(false);
+            OnTargetSelectionChanged?.Invoke(false);
         }
 
         /// <summary>单位身上是否有技能要求的前置状态（技能没有要求时视为满足）。</summary>
@@ -794,11 +794,11 @@ namespace MMO.Battle
                 return false;
             }
 
-            // Cancelling first ends any item selection, firing OnItemSelectionChanged(false)
+            // Cancelling first ends any item selection, firing OnTargetSelectionChanged(false)
             // before the true below.
             CancelTargetSelection();
             selectedSkill = skill;
-            OnItemSelectionChanged?.Invoke(true);   // UI 标出可选目标
+            OnTargetSelectionChanged?.Invoke(true);   // UI 标出可选目标
             Log($"已选择【{skill.skillName}】，请点击敌方目标（右键取消）。");
             return true;
         }

@@ -99,7 +99,7 @@ namespace MMO.Battle
             battle.OnPlayerTurnStart += RefreshCommandButtons;
             battle.OnDamageDealt += OnDamageDealt;
             battle.OnRecovered += OnRecovered;
-            battle.OnItemSelectionChanged += OnSelectionChanged;
+            battle.OnTargetSelectionChanged += OnSelectionChanged;
 
             if (defendButton != null) defendButton.onClick.AddListener(battle.PlayerDefend);
             if (fleeButton != null) fleeButton.onClick.AddListener(battle.PlayerFlee);
@@ -354,7 +354,7 @@ namespace MMO.Battle
             battle.OnPlayerTurnStart -= RefreshCommandButtons;
             battle.OnDamageDealt -= OnDamageDealt;
             battle.OnRecovered -= OnRecovered;
-            battle.OnItemSelectionChanged -= OnSelectionChanged;
+            battle.OnTargetSelectionChanged -= OnSelectionChanged;
         }
     }
 }

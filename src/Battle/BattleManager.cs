@@ -34,7 +34,7 @@ namespace MMO.Battle
         /// <summary>战斗结束原因：玩家胜利 / 战败 / 成功逃跑，由外部决定后续处理。</summary>
         public Action<BattleEndReason> OnBattleEnd { get; set; }
         /// <summary>进入/退出"选中目标"状态（道具 / 技能）。</summary>
-        public event Action<bool> OnItemSelectionChanged;
+        public event Action<bool> OnTargetSelectionChanged;
 
         // ---- 战斗配置参数 ----
         [Header("回合配置")]
@@ -457,9 +457,9 @@ namespace MMO.Battle
                     SkillData skill = cmd.skill;
                     if (skill == null)
                     {
-                        var t0 = PickRandomAliveEnemy();
-                        if (t0 != null)
-                            yield return StartCoroutine(PerformAttack(unit, t0, playerNormalSkillName, 1f, isEnemy: false));
+                        var target = PickRandomAliveEnemy();
+                        if (target != null)
+                            yield return StartCoroutine(PerformAttack(unit, target, playerNormalSkillName, 1f, isEnemy: false));
                         break;
                     }
                     // Buff skills skip the required-buff check at resolution; only attack skills
@@ -484,10 +484,10 @@ namespace MMO.Battle
                     }
                     else
                     {
-                        BattleEntity t2 = (cmd.target != null && cmd.target.IsAlive) ? cmd.target : PickRandomAliveEnemy();
-                        if (t2 == null) yield break;
-                        if (t2 != cmd.target)
-                            Log($"{unit.displayName} 原定目标已倒下，改为对 {t2.displayName} 使用【{skill.skillName}】！");
+                        BattleEntity target = (cmd.target != null && cmd.target.IsAlive) ? cmd.target : PickRandomAliveEnemy();
+                        if (target == null) yield break;
+                        if (target != cmd.target)
+                            Log($"{unit.displayName} 原定目标已倒下，改为对 {target.displayName} 使用【{skill.skillName}】！");
                         // 需要前置状态的技能：出手时身上已没有该状态 → 施展失败
                         if (!HasRequiredBuff(unit, skill))
                         {
@@ -514,14 +514,14 @@ namespace MMO.Battle
                         }
                         if (skill.isGroupAttack)
                             yield return StartCoroutine(skill.isMagic
-                                ? PerformMagicAoeAttack(unit, t2, skill)
-                                : PerformGroupAttack(unit, t2, skill));
+                                ? PerformMagicAoeAttack(unit, target, skill)
+                                : PerformGroupAttack(unit, target, skill));
                         else
                         {
                             int hits = skill.GetActualHitCount();
                             if (skill.useRandomHitCount)
                                 Log($"{skill.skillName} 本次连打 {hits} 次！");
-                            yield return StartCoroutine(PerformAttack(unit, t2, skill.skillName,
+                            yield return StartCoroutine(PerformAttack(unit, target, skill.skillName,
                                 skill.powerMultiplier, isEnemy: false, isMagic: skill.isMagic, hitCount: hits,
                                 vanishAfterHit: false, silentLog: false, skill: skill));
                         }
@@ -678,7 +678,7 @@ namespace MMO.Battle
             CancelTargetSelection();
             selectedItemSlot = bagSlot;
             selectingItemTarget = true;
-            OnItemSelectionChanged?.Invoke(true);   // UI 标出可选目标
+            OnTargetSelectionChanged?.Invoke(true);   // UI 标出可选目标
             Log("已选择【" + data.itemName + "】，请点击我方目标（右键取消）。");
             return true;
         }
@@ -705,13 +705,13 @@ namespace MMO.Battle
         /// <summary>取消任何"选中目标"状态（道具 / 技能），同时清空选中的格子和技能。</summary>
         public void CancelTargetSelection()
         {
-            // The early return keeps OnItemSelectionChanged(false) from firing when nothing was
+            // The early return keeps OnTargetSelectionChanged(false) from firing when nothing was
             // selected.
             if (!selectingItemTarget && selectedSkill == null) return;
             selectingItemTarget = false;
             selectedItemSlot = -1;
             selectedSkill = null;
-            OnItemSelectionChanged?.Invoke(false);
+            OnTargetSelectionChanged?.Invoke(false);
         }
 
         /// <summary>单位身上是否有技能要求的前置状态（技能没有要求时视为满足）。</summary>
@@ -794,11 +794,11 @@ namespace MMO.Battle
                 return false;
             }
 
-            // Cancelling first ends any item selection, firing OnItemSelectionChanged(false)
+            // Cancelling first ends any item selection, firing OnTargetSelectionChanged(false)
             // before the true below.
             CancelTargetSelection();
             selectedSkill = skill;
-            OnItemSelectionChanged?.Invoke(true);   // UI 标出可选目标
+            OnTargetSelectionChanged?.Invoke(true);   // UI 标出可选目标
             Log($"已选择【{skill.skillName}】，请点击敌方目标（右键取消）。");
             return true;
         }
@@ -1035,7 +1035,7 @@ namespace MMO.Battle
                 bool crit = attacker.critChance > 0f && UnityEngine.Random.value <= attacker.critChance;
                 // The critChance > 0 guard above matters because Random.value can return exactly
                 // 0, which would otherwise crit at zero chance. A crit doubles the raw damage.
-                float critMult = crit ? 2f : 1f;
+                float critMult = crit ? BattleEntity.CRIT_MULTIPLIER : 1f;
                 // 普通攻击 / 物理技能 用 attack + 物理倍率，魔法技能 用 magicAttack + 魔法倍率
                 float dmgMult = isMagic ? attacker.GetMagicDamageMultiplier() : attacker.GetPhysDamageMultiplier();
                 // With attack 50, powerMultiplier 1.2, damage multiplier 1.1 and a crit, raw is 50
@@ -1143,8 +1143,7 @@ namespace MMO.Battle
             {
                 var clone = clones[i];
                 var t = targets[i];
-                SkillData s = skill;
-                StartCoroutine(CloneStrike(clone, t, s, () => pending--));
+                StartCoroutine(CloneStrike(clone, t, skill, () => pending--));
             }
 
             // 本体施法 + 等分身打完
@@ -1262,8 +1261,7 @@ namespace MMO.Battle
             for (int i = 0; i < targets.Count; i++)
             {
                 var t = targets[i];
-                SkillData s = skill;
-                StartCoroutine(AoeHit(unit, t, s, () => pending--));
+                StartCoroutine(AoeHit(unit, t, skill, () => pending--));
             }
 
             yield return new WaitUntil(() => pending <= 0);
@@ -1283,7 +1281,7 @@ namespace MMO.Battle
                 if (!target.IsAlive) yield break;
 
                 bool crit = caster.critChance > 0f && UnityEngine.Random.value <= caster.critChance;
-                float critMult = crit ? 2f : 1f;
+                float critMult = crit ? BattleEntity.CRIT_MULTIPLIER : 1f;
                 float dmgMult = caster.GetMagicDamageMultiplier();   // AOE 是魔法 → 只吃魔法倍率
                 int raw = Mathf.RoundToInt(caster.magicAttack * skill.powerMultiplier * dmgMult * critMult);
                 int actual = target.TakeDamage(raw, isMagic: true);

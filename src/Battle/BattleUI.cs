@@ -99,7 +99,7 @@ namespace MMO.Battle
             battle.OnPlayerTurnStart += RefreshCommandButtons;
             battle.OnDamageDealt += OnDamageDealt;
             battle.OnRecovered += OnRecovered;
-            battle.OnItemSelectionChanged += OnSelectionChanged;
+            battle.OnTargetSelectionChanged += OnSelectionChanged;
 
             if (defendButton != null) defendButton.onClick.AddListener(battle.PlayerDefend);
             if (fleeButton != null) fleeButton.onClick.AddListener(battle.PlayerFlee);
@@ -295,8 +295,7 @@ namespace MMO.Battle
                     SkillLabel(skill) + (usable ? "" : "（" + reason + "）"), skillButtons);
                 Image img = b.GetComponent<Image>();
                 if (!usable && img != null) img.color = disabledSkillColor;
-                SkillData s = skill;
-                b.onClick.AddListener(() => OnSkillClicked(s));
+                b.onClick.AddListener(() => OnSkillClicked(skill));
             }
         }
 
@@ -355,7 +354,7 @@ namespace MMO.Battle
             battle.OnPlayerTurnStart -= RefreshCommandButtons;
             battle.OnDamageDealt -= OnDamageDealt;
             battle.OnRecovered -= OnRecovered;
-            battle.OnItemSelectionChanged -= OnSelectionChanged;
+            battle.OnTargetSelectionChanged -= OnSelectionChanged;
         }
     }
 }

@@ -307,7 +307,7 @@ namespace MMO.Core
             foreach (var item in backpack)
             {
                 if (item == null || string.IsNullOrEmpty(item.itemId)) continue;
-                if (WordCardTable.IsWordCard(item.itemId) || item.itemId == "文房四宝" || item.itemId == TICK_ITEM_ID)
+                if (WordCardTable.IsWordCard(item.itemId) || item.itemId == WriteMaterialTable.ID || item.itemId == TICK_ITEM_ID)
                 {
                     if (!lootIds.Contains(item.itemId))
                         lootIds.Add(item.itemId);

@@ -335,7 +335,7 @@ namespace MMO.Core
             try
             {
                 // Adoption only ever fills local.json and does nothing once that file exists.
-                if (File.Exists(GetAccountPath("local"))) return;   // local 档已存在，无需认领
+                if (File.Exists(GetAccountPath(GameConfig.LocalAccountId))) return;   // local 档已存在，无需认领
                 if (!Directory.Exists(AccountsDir)) return;
                 string[] files = Directory.GetFiles(AccountsDir, "*.json");
                 if (files == null || files.Length == 0) return;
@@ -351,7 +351,7 @@ namespace MMO.Core
                 // copy saved as local is written encrypted.
                 AccountData data = ReadAccountFile(best, Path.GetFileNameWithoutExtension(best), false);
                 if (data == null) return;
-                data.accountId = "local";
+                data.accountId = GameConfig.LocalAccountId;
                 data.lastSavedTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 SaveAccount(data);
                 Debug.Log($"[存档] 已把本机旧存档（{Path.GetFileNameWithoutExtension(best)}）认领为单机档 local，进度已保留");

@@ -915,7 +915,7 @@ namespace MMO.UI
             }
 
             // 文房四宝：打开写字面板
-            if (item != null && item.itemId == "文房四宝")
+            if (item != null && item.itemId == WriteMaterialTable.ID)
             {
                 WritePanel write = WritePanel.Active;
                 if (write == null)

@@ -131,7 +131,7 @@ namespace MMO.UI
         {
             // Set a local "logged in" account so code reading
             // AccountSession.CurrentAccount keeps working.
-            AccountSession.SetCurrentAccount("local", null);
+            AccountSession.SetCurrentAccount(Core.GameConfig.LocalAccountId, null);
             Debug.Log($"[LoginPanel] 开始游戏（纯单机，本地档：{AccountSession.CurrentAccount}）");
             // SceneManager.LoadScene completes on the next frame, so code after this call still
             // runs in this scene.

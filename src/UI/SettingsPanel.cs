@@ -146,8 +146,8 @@ namespace MMO.UI
                 return;
             }
 
-            // A null or empty current account falls back to "local".
-            string account = string.IsNullOrEmpty(AccountSession.CurrentAccount) ? "local" : AccountSession.CurrentAccount;
+            // A null or empty current account falls back to the local account.
+            string account = string.IsNullOrEmpty(AccountSession.CurrentAccount) ? Core.GameConfig.LocalAccountId : AccountSession.CurrentAccount;
             bool ok = Core.SaveSystem.ResetLocalSave(account);
             Debug.Log($"[设置] 重置本地存档：{(ok ? "成功" : "失败")}（账号 {account}）");
             if (resetConfirmText != null)

@@ -433,7 +433,7 @@ namespace MMO.Battle
                         // 秘境里的胜利有一半几率获得文房四宝
                         if (InstanceSceneTable.IsInstance(BattleContext.returnScene) && Random.value < WriteMaterialTable.DROP_RATE)
                         {
-                            bool got = player.AddItemToBackpack("文房四宝", "文房四宝",
+                            bool got = player.AddItemToBackpack(WriteMaterialTable.ID, WriteMaterialTable.NAME,
                                 WriteMaterialTable.Description, WriteMaterialTable.MAX_STACK);
                             reward += got ? "\n获得【文房四宝】×1" : "\n背包满了，【文房四宝】没放下！";
                         }

@@ -1052,11 +1052,11 @@ namespace MMO.UI
             // Dropping onto the source slot counts as a cancel, so the icon is restored.
             if (targetSlot == dragFromSlot) { CancelDrag(); return; }
             bool placed = pd.PlaceBagItem(dragFromSlot, targetSlot);
-            // A refused move restores the source icon here; EndDragCleanup does not.
-            if (!placed) RestoreSlotIcon(dragFromSlot);
+            // A refused move counts as a cancel, so the source icon is restored.
+            if (!placed) { CancelDrag(); return; }
             EndDragCleanup();
-            // On success the rebuild redraws both slots.
-            if (placed) RebuildList();
+            // The rebuild redraws both slots.
+            RebuildList();
         }
 
         /// <summary>取消拖拽：把原格图标恢复、收掉拖拽浮层 + 遮罩</summary>

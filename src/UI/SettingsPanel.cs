@@ -24,7 +24,7 @@ namespace MMO.UI
 
         // ==================== 重置存档的“二次确认”状态 ====================
         private int resetConfirmStage = 0;   // 0=首次提示，1=已弹过确认提示，再点一次才真正清档
-        private float resetConfirmTimer;     // 确认提示的截止时刻（Time.time 过了它就恢复首次状态）
+        private float resetConfirmDeadline;     // 确认提示的截止时刻（Time.time 过了它就恢复首次状态）
         private TMP_Text resetButtonLabel;   // 重置按钮上的文字（进入确认阶段时改成“确认清空？”）
         private string resetButtonNormalText = "";
 
@@ -92,7 +92,7 @@ namespace MMO.UI
         {
             // 重置存档的确认态有倒计时 —— 10 秒没再点就回到首次（只在处于确认态时才跑）
             if (resetConfirmStage != 1) return;
-            if (Time.time < resetConfirmTimer) return;
+            if (Time.time < resetConfirmDeadline) return;
             resetConfirmStage = 0;
             if (resetButtonLabel != null) resetButtonLabel.text = resetButtonNormalText;
             if (resetConfirmText != null) resetConfirmText.text = "";
@@ -139,7 +139,7 @@ namespace MMO.UI
             if (resetConfirmStage == 0)
             {
                 resetConfirmStage = 1;
-                resetConfirmTimer = Time.time + 10f;
+                resetConfirmDeadline = Time.time + 10f;
                 if (resetButtonLabel != null) resetButtonLabel.text = "确认清空？";
                 if (resetConfirmText != null)
                     resetConfirmText.text = "再点一次「确认清空？」即可清空本机全部进度（所有角色，不可恢复）";
